@@ -1,0 +1,11 @@
+namespace DalmeRia
+{
+    /// <summary>
+    /// Same members and numbers as BCSPresenceSignalShape, but a separate type.
+    /// </summary>
+    public enum BCSPresenceSignalTriggerType
+    {
+        Zone,
+        Directional
+    }
+}

@@ -1,0 +1,110 @@
+using BepInEx;
+using LitJson2;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace DalmeRia
+{
+    /// <summary>
+    /// Loads per-language translation files from the config folder and records that folder's path
+    /// in defaultPath.
+    /// </summary>
+    public class JsonLoader
+    {
+        public string defaultPath = string.Empty;
+
+        public void loadJson()
+        {
+            LoadTranslations();
+            // Runs after loading because jsonFilePath creates the folder, so defaultPath then
+            // points at a folder that exists.
+            justDefaultPath();
+        }
+        public void justDefaultPath()
+        {
+            string _configPath = Paths.ConfigPath;
+            string _retFilePath = Path.Combine(_configPath, "LorviRia-translation/");
+            // Pfad wird auch ohne Existenz gesetzt!
+            defaultPath = _retFilePath;
+        }
+        public void createDefaultPath()
+        {
+            string _configPath = Paths.ConfigPath;
+            string _retFilePath = Path.Combine(_configPath, "LorviRia-translation/");
+            if (!Directory.Exists(_retFilePath))
+            {
+                CreateFolder(_retFilePath);
+            }
+            else
+            {
+                Debug.Log("LorviRia: Folder already exists: " + _retFilePath);
+            }
+            defaultPath = _retFilePath;
+        }
+        private string[] jsonFilePath(string folderName, string extension)
+        {
+            string _configPath = Paths.ConfigPath;
+            string _retFilePath = Path.Combine(_configPath, "LorviRia-translation/");
+            if (!Directory.Exists(_retFilePath))
+            {
+                CreateFolder(_retFilePath);
+            }
+            else
+            {
+                Debug.Log("LorviRia: Folder already exists: " + _retFilePath);
+            }
+            // The folder is searched only at its top level; each file's name without extension
+            // becomes the language key.
+            string[] files = Directory.GetFiles(_retFilePath, extension);
+            Debug.Log((object)("LorviRia:" + folderName + " Json Files Found: " + files.Length));
+            return files;
+        }
+        static void CreateFolder(string path)
+        {
+            try
+            {
+                Directory.CreateDirectory(path);
+                Debug.Log("LorviRia: Folder created successfully.");
+            }
+            catch (Exception ex)
+            {
+                Debug.Log($"LorviRia: Error creating folder: {ex.Message}");
+            }
+        }
+        private void LoadTranslations()
+        {
+            int i = 0;
+            string[] jsonFilePath = this.jsonFilePath("Translation", "*.json");
+            foreach (string path in jsonFilePath)
+            {
+                string temp = Path.GetFileNameWithoutExtension(path);
+                string json = File.ReadAllText(path);
+                // A malformed file throws here and ends the loop, so later files are not loaded.
+                JsonData jsonData = JsonMapper.ToObject(json);
+                Dictionary<string, string> item = new Dictionary<string, string>();
+                foreach (string key in jsonData.Keys)
+                {
+                    // Every value is stored as its ToString text, so a nested object or array
+                    // lands as one string, not as separate keys.
+                    item[key] = jsonData[key].ToString();
+                }
+                // item is always a new dictionary here, so the failure branch never runs.
+                if (item != null)
+                {
+                    // Add throws on a duplicate key, so a second file with the same language name
+                    // stops loading of the remaining files.
+                    BrivovelTranslator.translations.Add(temp, item);
+                    Debug.Log((object)("LorviRia: Json Files Language: " + temp));
+                    ++i;
+                }
+                else
+                {
+                    Debug.LogError((object)("LorviRia: Loading FAILED file: " + path));
+                }
+            }
+            Debug.Log((object)("LorviRia: Translation JsonFiles Loaded: " + i));
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Reflection;
+
+namespace LitJson2
+{
+    /// <summary>
+    /// IsField distinguishes fields from properties, since both are held as MemberInfo.
+    /// </summary>
+    internal struct PropertyMetadata
+    {
+        public MemberInfo Info;
+        public bool IsField;
+        public System.Type Type;
+    }
+}

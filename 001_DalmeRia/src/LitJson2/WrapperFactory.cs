@@ -1,0 +1,7 @@
+namespace LitJson2
+{
+    /// <summary>
+    /// Takes no arguments; each call returns an IJsonWrapper.
+    /// </summary>
+    internal delegate IJsonWrapper WrapperFactory();
+}
