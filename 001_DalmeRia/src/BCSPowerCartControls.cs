@@ -736,7 +736,7 @@ namespace DalmeRia
             BCSCartCouplerSide leadingSide =
                 m_cart.ShouldMoveTowardFront()
                     ? BCSCartCouplerSide.Front
-                    : BCSCartCouplerSide.Rear;
+                    : BCSCartCouplerSide.Back;
 
             // Clamped so a negative coupler distance cannot push the probe start behind the cart's
             // centre.

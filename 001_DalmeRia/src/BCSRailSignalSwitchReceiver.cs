@@ -903,10 +903,10 @@ namespace DalmeRia
         {
             if (_nview != null && _nview.IsValid())
             {
-                return DecodeDirection(_nview.GetZDO().GetInt("hl_signal_switch_default_direction", (int)BCSRailSwitchDirection.A));
+                return DecodeDirection(_nview.GetZDO().GetInt("hl_signal_switch_default_direction", (int)BCSRailSwitchDirection.Left));
             }
 
-            return BCSRailSwitchDirection.A;
+            return BCSRailSwitchDirection.Left;
         }
 
         public BCSRailSwitchDirection GetEventDirection()
@@ -928,21 +928,21 @@ namespace DalmeRia
         {
             // Any stored value other than B decodes to A, so corrupt or unknown values fall back
             // to Straight.
-            return raw == (int)BCSRailSwitchDirection.B
-                ? BCSRailSwitchDirection.B
-                : BCSRailSwitchDirection.A;
+            return raw == (int)BCSRailSwitchDirection.Right
+                ? BCSRailSwitchDirection.Right
+                : BCSRailSwitchDirection.Left;
         }
 
         private static BCSRailSwitchDirection GetOpposite(BCSRailSwitchDirection direction)
         {
-            return direction == BCSRailSwitchDirection.A
-                ? BCSRailSwitchDirection.B
-                : BCSRailSwitchDirection.A;
+            return direction == BCSRailSwitchDirection.Left
+                ? BCSRailSwitchDirection.Right
+                : BCSRailSwitchDirection.Left;
         }
 
         private static string GetDirectionText(BCSRailSwitchDirection direction)
         {
-            return direction == BCSRailSwitchDirection.A ? "Straight" : "Branch";
+            return direction == BCSRailSwitchDirection.Left ? "Straight" : "Branch";
         }
 
         private static bool IsShiftHeld()

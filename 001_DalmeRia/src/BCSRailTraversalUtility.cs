@@ -223,7 +223,7 @@ namespace DalmeRia
 
             // Forward exit from a switch follows its current direction: A leaves through B,
             // otherwise through C.
-            return rail.GetSwitchDirection() == BCSRailSwitchDirection.A
+            return rail.GetSwitchDirection() == BCSRailSwitchDirection.Left
                 ? BCSRailNodeSide.B
                 : BCSRailNodeSide.C;
         }

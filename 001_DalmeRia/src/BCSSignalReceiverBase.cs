@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BrivovelCargoComponents;
 using UnityEngine;
 
 namespace DalmeRia

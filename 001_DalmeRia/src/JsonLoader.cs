@@ -1,4 +1,5 @@
 using BepInEx;
+using LitJson;
 using LitJson2;
 using System;
 using System.Collections.Generic;

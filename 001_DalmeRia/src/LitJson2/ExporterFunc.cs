@@ -1,3 +1,4 @@
+using LitJson;
 namespace LitJson2
 {
     /// <summary>
