@@ -19,11 +19,14 @@ public static class GameContent
     };
 
     private static List<GameObject> s_items, s_prefabs;
+    private static List<Recipe> s_recipes;
     /// <summary>The game's shaders, in a bundle of their own as the game ships them.</summary>
     public static AssetBundle Shaders { get; private set; }
 
     public static List<GameObject> Items { get { Build(); return s_items; } }
     public static List<GameObject> Prefabs { get { Build(); return s_prefabs; } }
+    /// <summary>The game's recipes: each tool made of wood at the workbench.</summary>
+    public static List<Recipe> Recipes { get { Build(); return s_recipes; } }
 
     private static GameObject Template(string name) => new GameObject(name, false);
 
@@ -32,6 +35,7 @@ public static class GameContent
         if (s_items != null) return;
         s_items = new List<GameObject>();
         s_prefabs = new List<GameObject>();
+        s_recipes = new List<Recipe>();
         Shaders = new AssetBundle("shaders", new[] { new Shader("Custom/Piece"), new Shader("Custom/Creature"), new Shader("Custom/Vegetation"), new Shader("Standard") });
 
         foreach (string name in ItemNames) s_items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, 50));
@@ -57,6 +61,18 @@ public static class GameContent
                 guide.AddComponent<GuidePoint>().m_ravenPrefab = raven;
             }
             s_prefabs.Add(station);
+        }
+
+        ItemDrop wood = s_items[0].GetComponent<ItemDrop>();
+        CraftingStation workbench = s_prefabs[0].GetComponent<CraftingStation>();
+        foreach (GameObject tool in s_items.FindAll(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool))
+        {
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + tool.name;
+            recipe.m_item = tool.GetComponent<ItemDrop>();
+            recipe.m_craftingStation = workbench;
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 3 } };
+            s_recipes.Add(recipe);
         }
 
         GameObject incinerator = Piece("incinerator");

@@ -48,6 +48,7 @@ public class GameHost
         db.SetActive(false);
         host.ObjectDB = db.AddComponent<ObjectDB>();
         host.ObjectDB.m_items = new List<GameObject>(GameContent.Items);
+        host.ObjectDB.m_recipes = new List<Recipe>(GameContent.Recipes);
         db.SetActive(true);
 
         var sceneObject = new GameObject("_NetScene");

@@ -127,13 +127,13 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => !c.m_destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !o); }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
+        public T GetComponentInChildren<T>() => transform.InChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.InChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => transform.AllInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.AllInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.InParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => transform.InParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>() => transform.AllInParent<T>();
 
         public static GameObject Find(string name) => Engine.SceneObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
@@ -162,13 +162,13 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
+        public T GetComponentInChildren<T>() => transform.InChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.InChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => transform.AllInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.AllInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.InParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => transform.InParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>() => transform.AllInParent<T>();
 
         internal override void DestroyNow()
         {

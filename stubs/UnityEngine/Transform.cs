@@ -114,19 +114,19 @@ namespace UnityEngine
         }
         public Transform FindChild(string n) => Find(n);
 
-        internal T GetComponentInChildren<T>(bool includeInactive)
+        internal T InChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !gameObject.activeInHierarchy) return default;
             T own = gameObject.GetComponent<T>();
             if (own != null) return own;
             foreach (Transform c in m_children)
             {
-                T found = c.GetComponentInChildren<T>(includeInactive);
+                T found = c.InChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
         }
-        internal T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] AllInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(list, includeInactive);
@@ -138,7 +138,7 @@ namespace UnityEngine
             list.AddRange(gameObject.GetComponents<T>());
             foreach (Transform c in m_children) c.Collect(list, includeInactive);
         }
-        internal T GetComponentInParent<T>(bool includeInactive = false)
+        internal T InParent<T>(bool includeInactive = false)
         {
             for (Transform t = this; t != null; t = t.m_parent)
             {
@@ -148,7 +148,7 @@ namespace UnityEngine
             }
             return default;
         }
-        internal T[] GetComponentsInParent<T>()
+        internal T[] AllInParent<T>()
         {
             var list = new List<T>();
             for (Transform t = this; t != null; t = t.m_parent) list.AddRange(t.gameObject.GetComponents<T>());
