@@ -67,13 +67,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemData item) => false;
+    /// <summary>Puts the item into the world as its drop prefab; amount 0 drops the whole stack.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
         ItemDrop drop = go.GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
-        drop.m_itemData.m_stack = amount;
+        if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
     }
 }
