@@ -167,11 +167,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
     public string GetHoverName() => m_name;
 
-    /// <summary>Opens the container: the player's open container, shown until closed.</summary>
+    /// <summary>Opens the container unless it is in use: the player's open container, shown until closed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || m_inventory == null) return false;
+        if (hold || m_inventory == null || m_inUse) return false;
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return true;
         m_nview.ClaimOwnership();
         Load();
