@@ -134,6 +134,9 @@ public class GameHost
         return Player.GetInventory().GetAllItems().Last(i => i.m_dropPrefab == prefab);
     }
 
+    /// <summary>Closes the open container's window, as the inventory screen does: it is no longer in use.</summary>
+    public void CloseContainer() { Container.s_openContainer?.SetInUse(false); Container.s_openContainer = null; }
+
     public void Hold(KeyCode key) => Input.SetKey(key, true);
     public void Release(KeyCode key) => Input.SetKey(key, false);
     /// <summary>Presses and releases keys within one frame (a key chord such as Alt+E holds the modifier first).</summary>
