@@ -169,7 +169,7 @@ public class CargoTests
         Assert.Equal(new[] { "$item_stone", "$item_wood" }, unloadChest.GetInventory().GetAllItems().Select(i => i.m_shared.m_name).OrderBy(n => n));
         Assert.True(unloadChest.IsInUse() && box.IsInUse());
         Assert.False(rails[0].GetComponent<Piece>().m_canBeRemoved);
-        host.StepSeconds(3f);
+        host.StepSeconds(3.5f);
         Assert.False(unloadChest.IsInUse());
         Assert.True(rails[0].GetComponent<Piece>().m_canBeRemoved);
         Assert.Contains("Wood|30|", Items(unloadChest));
@@ -178,7 +178,7 @@ public class CargoTests
         Assert.Equal("$item_flint", box.GetInventory().GetAllItems().Single().m_shared.m_name);
         Assert.Empty(loadChest.GetInventory().GetAllItems());
         Assert.Empty(powerBox.GetInventory().GetAllItems());
-        host.StepSeconds(3f);
+        host.StepSeconds(3.5f);
         Assert.False(loadChest.IsInUse() || box.IsInUse());
         Assert.Equal("", Items(loadChest));
         Assert.StartsWith("Flint|10|", Items(box));
@@ -201,7 +201,7 @@ public class CargoTests
         Assert.Contains("Rail Container Transfer\nMode: Unload\nFilter: Everything", hover);
         Assert.Contains("Transfer in progress", hover);
 
-        host.StepSeconds(3f);
+        host.StepSeconds(3.5f);
         Assert.DoesNotContain("Transfer in progress", Hover(chest.gameObject));
         Assert.True(host.Interact(chest.gameObject));
         Assert.Same(chest, Container.s_openContainer);

@@ -104,7 +104,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<(MonoBehaviour owner, string method, float at, float repeat)> s_invokes = new List<(MonoBehaviour, string, float, float)>();
         private static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
-        private static float s_fixedTime;
+        private static double s_time, s_fixedTime;
 
         /// <summary>Number of frames stepped since the world was reset.</summary>
         public static int FrameCount { get; private set; }
@@ -130,11 +130,12 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             FrameCount++;
-            Time.time += dt;
+            s_time += dt;
+            Time.time = (float)s_time;
             Time.deltaTime = dt;
             Time.unscaledDeltaTime = dt;
             RunStarts();
-            while (s_fixedTime + Time.fixedDeltaTime <= Time.time + 1E-05f)
+            while (s_fixedTime + Time.fixedDeltaTime <= s_time + 1E-06)
             {
                 s_fixedTime += Time.fixedDeltaTime;
                 float frameTime = Time.time;
