@@ -47,11 +47,13 @@ public static class GameContent
             s_items.Add(tool);
         }
 
+        // The stations are built with the Hammer, so its table lists them.
+        PieceTable hammerTable = s_items.Find(i => i.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
         foreach (string name in StationNames)
         {
             GameObject station = Piece(name);
             CraftingStation cs = station.AddComponent<CraftingStation>();
-            cs.m_name = "$" + name;
+            cs.m_name = "$" + (name.StartsWith("piece_") ? name : "piece_" + name);
             station.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 1f);
             if (name == "piece_workbench")
             {
@@ -61,6 +63,7 @@ public static class GameContent
                 guide.AddComponent<GuidePoint>().m_ravenPrefab = raven;
             }
             s_prefabs.Add(station);
+            hammerTable.m_pieces.Add(station);
         }
 
         ItemDrop wood = s_items[0].GetComponent<ItemDrop>();

@@ -81,6 +81,7 @@ public class GameHost
         playerObject.SetActive(true);
         Player.m_localPlayer = host.Player;
         host.Step();
+        Debug.Log("[Host] World loaded");
         return host;
     }
 

@@ -80,7 +80,7 @@ namespace Jotunn.Managers
         private readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>();
         private GameObject m_container;
 
-        /// <summary>The inactive holder that keeps clones out of play.</summary>
+        /// <summary>The inactive holder that keeps clones out of play; it outlives each world, as prefabs do.</summary>
         private Transform Container
         {
             get
@@ -89,6 +89,7 @@ namespace Jotunn.Managers
                 {
                     m_container = new GameObject("JotunnPrefabs");
                     m_container.SetActive(false);
+                    Object.DontDestroyOnLoad(m_container);
                 }
                 return m_container.transform;
             }
