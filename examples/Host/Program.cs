@@ -15,6 +15,6 @@ Debug.Echo = false;
 foreach (var plugin in plugins) Console.WriteLine($"Plug-in started: {plugin.Info.Name} {plugin.Info.Version} ({plugin.Info.GUID})");
 var hammerTable = host.ObjectDB.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 Console.WriteLine($"Hammer pieces: {hammerTable.m_pieces.Count}, LorviRia pieces: {hammerTable.m_pieces.Count(p => p.name.EndsWith("_bal"))}");
-Console.WriteLine($"Items: {host.ObjectDB.m_items.Count} ({host.ObjectDB.m_items.Count(i => i.name.EndsWith("_bal"))} LorviRia), recipes: {host.ObjectDB.m_recipes.Count}");
+Console.WriteLine($"Items: {host.ObjectDB.m_items.Count} ({host.ObjectDB.m_items.Count(i => i.name.EndsWith("_bal"))} LorviRia), recipes: {host.ObjectDB.m_recipes.Count} ({host.ObjectDB.m_recipes.Count(r => r.m_item.name.EndsWith("_bal"))} LorviRia)");
 Console.WriteLine($"Airship piece: {(hammerTable.m_pieces.Any(p => p.name == "Airship_Piece") ? "registered" : "missing")}");
 Console.WriteLine($"Steam boat piece: {(hammerTable.m_pieces.Any(p => p.name == "SteamBoat_Piece") ? "registered" : "missing")}");
