@@ -339,7 +339,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        m_nview = GetComponentInParent<ZNetView>();
+        m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() == null) return;
         m_allStations.Add(this);
     }
