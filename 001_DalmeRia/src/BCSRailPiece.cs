@@ -50,7 +50,7 @@ namespace DalmeRia
         private readonly Transform[] _nodeScratch4 = new Transform[4];
 
         [Header("Centering")]
-        public float m_defaultCartCenterDistance = 0.5f;
+        public float m_defaultCartCenterDistance = 0f;
 
         [Header("Auto Refresh")]
         public bool m_enableAutoNeighborRefresh = true;
@@ -997,7 +997,7 @@ namespace DalmeRia
 
         /// <summary>
         /// Spawn-capable rails always centre at the spawn fraction, and other rails at the fixed
-        /// centre distance, so the raw distance is used only when that setting is 0 or less. For
+        /// centre distance when one is set; it is 0 by default, so they keep the raw distance. For
         /// example, a length of 4 with a fraction of 0.5 gives 2.
         /// </summary>
         public float GetClosestCenteredDistance(float rawDistance)
