@@ -290,8 +290,8 @@ namespace DalmeRia
 
         /// <summary>
         /// Fallback for a stopped train standing on a signal rail when the signal stop state was
-        /// lost. It restores the stop if the signal is still active, and otherwise starts the
-        /// train.
+        /// lost. It restores the stop if the signal is still active; the signal stop resume then
+        /// starts the train once the signal clears.
         /// </summary>
         private void TryRestoreOrResumeSignalStopFromCurrentRail()
         {
@@ -325,21 +325,6 @@ namespace DalmeRia
                 }
 
                 return;
-            }
-
-            if (_signalStopActive)
-                ClearSignalStop();
-
-            ClearTimedStop(true);
-            ClearPendingSoftStop();
-
-            m_engineRoot.StartTrain();
-
-            if (m_enableStopLogs)
-            {
-                Log(
-                    "Signal stop fallback resumed train rail=" +
-                    BCSCommonUtility.SafeString(rail.GetRailId()));
             }
         }
 
