@@ -143,11 +143,11 @@ namespace DalmeRia
                 return true;
             }
 
+            // The message names the index after the current one, read before the RPC: on the
+            // owner the RPC writes the ZDO at once.
+            string message = "Cargo variant: " + GetVariantName(GetNextPreviewVariantIndex());
             SetVariant(GetNextVariantIndex());
-            // The message shows the index after the current one; the ZDO is only written once the
-            // owner's RPC runs, so it may not yet reflect this click.
-            player.Message(MessageHud.MessageType.Center,
-                "Cargo variant: " + GetVariantName(GetNextPreviewVariantIndex()));
+            player.Message(MessageHud.MessageType.Center, message);
             return true;
         }
 
