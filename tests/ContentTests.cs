@@ -198,21 +198,6 @@ public class ContentTests
     }
 
     [Fact]
-    public void MalformedTranslationFileIsLoggedAndEndsTheLoading()
-    {
-        World.Load();
-        string broken = Path.Combine(World.ConfigPath, "LorviRia-translation", "Broken.json");
-        File.WriteAllText(broken, "{\"piece_railtrack_bal\": ");
-        try
-        {
-            Launch.jsonLoader.loadJson();
-            Assert.Contains(Debug.Lines, l => l.StartsWith("[Error] LorviRia: Loading FAILED"));
-            Assert.Empty(BrivovelTranslator.translations);
-        }
-        finally { File.Delete(broken); }
-    }
-
-    [Fact]
     public void ShaderFixGivesPlaceholderMaterialsTheGamesShaderOnTheFirstSceneBootOnly()
     {
         GameHost host = World.Load();

@@ -18,15 +18,7 @@ namespace DalmeRia
 
         public void loadJson()
         {
-            try
-            {
-                LoadTranslations();
-            }
-            catch (Exception ex)
-            {
-                // A malformed file ends the loading of translations, not the plug-in's start.
-                Debug.LogError($"LorviRia: Loading FAILED translation file: {ex.Message}");
-            }
+            LoadTranslations();
             // Runs after loading because jsonFilePath creates the folder, so defaultPath then
             // points at a folder that exists.
             justDefaultPath();
