@@ -221,4 +221,86 @@ public class TrackTests
         host.UseItem(empty, host.Give("Wood", 1));
         Assert.Equal("You can't use that item on Rail", host.LastMessage);
     }
+
+    [Fact]
+    public void EAlignsTheOneCartOnAControlRailAndShiftEFlipsIt()
+    {
+        GameHost host = World.Load();
+        GameObject control = host.Place("railtrackControl_bal", Vector3.zero);
+        host.Step();
+        host.Interact(control);
+        Assert.Equal("No cart on this rail", host.LastMessage);
+
+        host.UseItem(control, host.Give("WagonBundleCargo_bal"));
+        host.Step();
+        BCSCartRoot cart = Object.FindObjectOfType<BCSCartRoot>();
+        Rail(control).GetNormalizedPose(0.5f, out Vector3 middle, out Quaternion along);
+        cart.transform.SetPositionAndRotation(middle + new Vector3(0.3f, 0.2f, 0.4f), Quaternion.Euler(0f, 40f, 0f));
+        host.Interact(control);
+        Assert.Equal("Cart aligned", host.LastMessage);
+        Assert.True(Vector3.Distance(middle, cart.transform.position) < 0.01f && Quaternion.Angle(along, cart.transform.rotation) < 1f);
+
+        host.Hold(KeyCode.LeftShift);
+        host.Interact(control);
+        host.Release(KeyCode.LeftShift);
+        host.Step();
+        Assert.True(Vector3.Angle(Vector3.back, cart.transform.forward) < 1f, cart.transform.forward.ToString());
+
+        host.Place("RailTableWagon_bal", new Vector3(0f, 0.3f, 1.5f));
+        host.StepSeconds(0.5f);
+        Assert.Equal(2, Rail(control).CountCartsOnThisRail());
+        host.Interact(control);
+        Assert.Equal("More than one cart is on this rail", host.LastMessage);
+    }
+
+    [Fact]
+    public void ASpeedRailGivesTrainsTheConfiguredMultiplier()
+    {
+        GameHost host = World.Load();
+        BCSRailPiece speed = Rail(host.Place("railtrackSpeed_bal", Vector3.zero));
+        BCSRailPiece plain = Rail(host.Place("railtrack4m_bal", new Vector3(0f, 0f, 4f)));
+        Assert.True(GameHost.Plugins.OfType<Launch>().Single().Config.TryGetEntry("Speed Rails", "SpeedRailMultiplier", out BepInEx.Configuration.ConfigEntry<float> entry));
+        Assert.Equal((1.75f, 1f), (speed.GetSpeedMultiplier(), plain.GetSpeedMultiplier()));
+        try
+        {
+            entry.Value = 2.5f;
+            Assert.Equal(2.5f, speed.GetSpeedMultiplier());
+        }
+        finally { entry.Value = 1.75f; }
+    }
+
+    [Fact]
+    public void UnloaderAndContainerRailsTakeTheirSettingsFromTheRail()
+    {
+        GameHost host = World.Load();
+        GameObject unload = host.Place("railtrackUnload_bal", Vector3.zero);
+        GameObject container = host.Place("railtrackContainer_bal", new Vector3(5f, 0f, 0f));
+        BCSRailUnloader unloader = unload.GetComponent<BCSRailUnloader>();
+        BCSRailContainerTransfer transfer = container.GetComponent<BCSRailContainerTransfer>();
+        host.Step();
+
+        host.Interact(unload);
+        Assert.Equal(("Unloader: Enabled", true), (host.LastMessage, unloader.IsUnloadEnabled()));
+        Assert.True(unloader.m_activeObject.activeSelf && !unloader.m_inactiveObject.activeSelf);
+        Assert.Equal(3, Rail(unload).GetStopTimerSeconds()); // the configured minimum for cargo stops
+        host.Interact(unload);
+        Assert.Equal(("Unloader: Disabled", false), (host.LastMessage, unloader.IsUnloadEnabled()));
+        host.Hold(KeyCode.LeftShift);
+        host.Interact(unload);
+        host.Release(KeyCode.LeftShift);
+        Assert.Equal(("Unload filter: Materials", BCSRailUnloadFilter.Materials), (host.LastMessage, unloader.GetUnloadFilter()));
+        Assert.True(host.UseItem(unload, host.Give("Wood")));
+        Assert.Equal(("Unique filter: $item_wood", "Wood", true), (host.LastMessage, unloader.GetUniqueItemPrefabName(), unloader.IsUnloadEnabled()));
+        Assert.Contains("Filter: Unique: $item_wood", host.Hover(unload));
+
+        host.Interact(container);
+        Assert.Equal(("Transfer mode: Unload", BCSRailContainerTransferMode.Unload), (host.LastMessage, transfer.GetMode()));
+        host.Hold(KeyCode.LeftShift);
+        host.Interact(container);
+        host.Release(KeyCode.LeftShift);
+        Assert.Equal(("Transfer filter: Materials", BCSRailUnloadFilter.Materials), (host.LastMessage, transfer.GetFilter()));
+        Assert.True(host.UseItem(container, host.Give("Stone")));
+        Assert.Equal(("Unique filter: $item_stone", "Stone"), (host.LastMessage, transfer.GetUniqueItemPrefabName()));
+        Assert.Contains("Mode: Unload", host.Hover(container));
+    }
 }

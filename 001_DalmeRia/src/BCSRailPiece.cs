@@ -411,8 +411,9 @@ namespace DalmeRia
                     return true;
                 }
 
+                string nextState = unloader.IsUnloadEnabled() ? "Disabled" : "Enabled";
                 unloader.RequestToggleUnloadEnabled();
-                player.Message(MessageHud.MessageType.Center, "Unloader: " + (unloader.IsUnloadEnabled() ? "Disabled" : "Enabled"));
+                player.Message(MessageHud.MessageType.Center, "Unloader: " + nextState);
                 return true;
             }
 
