@@ -7,7 +7,7 @@ using Xunit;
 public class DrawbridgeTests
 {
     [Fact]
-    public void ERaisesAndLowersTheBridgeOverItsAnimationUnlessACartIsOnItOrItMoves()
+    public void ERaisesAndLowersTheBridgeOverItsAnimationAndIsRefusedWhileItMoves()
     {
         GameHost host = World.Load();
         GameObject go = host.Place("railtrackDrawbridge10m_bal", Vector3.zero);
@@ -53,7 +53,7 @@ public class DrawbridgeTests
     }
 
     [Fact]
-    public void TheDriversShiftEToggleTheBridgeAhead()
+    public void TheDriversShiftETogglesTheBridgeAhead()
     {
         GameHost host = World.Load();
         (GameObject go, BCSCartRoot engine, _) = Line(host);
@@ -66,6 +66,7 @@ public class DrawbridgeTests
         Assert.Equal(("Bridge toggled", BCSDrawbridgeState.Raising), (host.LastMessage, go.GetComponent<BCSDrawbridgeRail>().GetState()));
     }
 
+    /// <summary>Also the refusal of E while a train is on the span (job 1).</summary>
     [Fact]
     public void ATrainWaitsBeforeABridgeThatIsNotLoweredAndGoesOnOnceItIs()
     {
@@ -87,12 +88,12 @@ public class DrawbridgeTests
         host.Interact(go);
         host.StepSeconds(3.1f);
         Assert.Equal(BCSDrawbridgeState.Lowered, bridge.GetState());
-        Assert.False(TrackTests.Rail(go).m_stopRailObject.activeSelf);
-        while (!bridge.IsDistanceOnBridgeSpan(engine.GetDistanceOnRail())) host.Step();
+        for (int i = 0; i < 100 && !bridge.IsDistanceOnBridgeSpan(engine.GetDistanceOnRail()); i++) host.Step();
         host.Interact(go);
         Assert.Equal(("Train is on bridge", BCSDrawbridgeState.Lowered), (host.LastMessage, bridge.GetState()));
         host.StepSeconds(1.5f);
         Assert.Equal(TrackTests.Id(beyond), engine.GetCurrentRailId());
+        Assert.False(TrackTests.Rail(go).m_stopRailObject.activeSelf);
     }
 
     [Fact]
