@@ -156,8 +156,10 @@ namespace DalmeRia
 
         private void OnDestroy()
         {
-            // Clears runtime state and unregisters so the registry does not keep a destroyed
+            // Stops a running signal, as the other emitters do, so receivers are not left held;
+            // then clears runtime state and unregisters so the registry does not keep a destroyed
             // emitter.
+            if (_signalRuntime != null) _signalRuntime.StopSignalEmission(_activeSignalName);
             ResetRuntimeOnly();
             SetAreaMarkerVisible(false);
             _attachedRail = null;

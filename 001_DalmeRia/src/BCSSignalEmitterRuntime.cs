@@ -15,6 +15,7 @@ namespace DalmeRia
         private readonly List<IBCSSignalReceiver> _receiverCache = new List<IBCSSignalReceiver>(32);
 
         private string _activeSignalName = string.Empty;
+        private string _activeEmitterId = string.Empty;
 
         public BCSSignalEmitterRuntime(IBCSSignalEmitterHost host)
         {
@@ -105,6 +106,7 @@ namespace DalmeRia
             _host.SetSignalEmitterActive(true);
 
             var emitterId = _host.GetSignalEmitterId();
+            _activeEmitterId = emitterId;
             BCSSignalRegistry.MarkEmitterActive(emitterId, _activeSignalName);
 
             BroadcastSignalStart(_activeSignalName, emitterId);
@@ -116,9 +118,10 @@ namespace DalmeRia
                 return;
 
             // An empty argument falls back to the last started name, so receivers still hear a
-            // stop for the signal they were given.
+            // stop for the signal they were given, under the id the start carried (the host's id
+            // may already read differently, e.g. once its net view is gone on destroy).
             var name = !string.IsNullOrEmpty(signalName) ? signalName : _activeSignalName;
-            var emitterId = _host.GetSignalEmitterId();
+            var emitterId = !string.IsNullOrEmpty(_activeEmitterId) ? _activeEmitterId : _host.GetSignalEmitterId();
 
             _host.SetSignalEmitterActive(false);
             BCSSignalRegistry.MarkEmitterStopped(emitterId);
@@ -129,6 +132,7 @@ namespace DalmeRia
             }
 
             _activeSignalName = string.Empty;
+            _activeEmitterId = string.Empty;
         }
 
         public void UpdateSignalHeartbeat()
