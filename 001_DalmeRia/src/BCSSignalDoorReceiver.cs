@@ -607,7 +607,8 @@ namespace DalmeRia
             int state = 0;
             if (_nview != null && _nview.IsValid())
             {
-                state = _nview.GetZDO().GetInt("hl_signal_door_event_state", 0);
+                // A door not yet set opens on a signal, as its hover says and as the lift gate does.
+                state = _nview.GetZDO().GetInt("hl_signal_door_event_state", 1);
             }
 
             return state == 1 ? BCSSignalDoorState.Open : BCSSignalDoorState.Closed;
