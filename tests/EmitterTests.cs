@@ -43,10 +43,10 @@ public class EmitterTests
         host.Release(modifier);
     }
 
-    /// <summary>Steps frame by frame, moving the object; returns the lamp's changes as "state@z".</summary>
-    private static List<string> Drive(GameHost host, Transform mover, GameObject lamp, float toZ, float seconds)
+    /// <summary>Steps frame by frame, moving the object; returns the lamp's changes with where they happened.</summary>
+    private static List<(string State, float Z)> Drive(GameHost host, Transform mover, GameObject lamp, float toZ, float seconds)
     {
-        var changes = new List<string>();
+        var changes = new List<(string, float)>();
         string shown = Lamp(lamp);
         Vector3 from = mover.position;
         int frames = Mathf.CeilToInt(seconds / GameHost.FrameTime);
@@ -54,9 +54,16 @@ public class EmitterTests
         {
             mover.position = Vector3.Lerp(from, new Vector3(from.x, from.y, toZ), (float)i / frames);
             host.Step();
-            if (Lamp(lamp) != shown) changes.Add((shown = Lamp(lamp)) + "@" + mover.position.z.ToString("0"));
+            if (Lamp(lamp) != shown) changes.Add((shown = Lamp(lamp), mover.position.z));
         }
         return changes;
+    }
+
+    /// <summary>The lamp changed to these states at these places, give or take a few frames.</summary>
+    private static void Changes(IEnumerable<(string State, float Z)> actual, params (string State, float Z)[] expected)
+    {
+        Assert.Equal(expected.Select(e => e.State), actual.Select(a => a.State));
+        foreach (var (e, a) in expected.Zip(actual)) Assert.InRange(a.Z, e.Z - 0.6f, e.Z + 0.6f);
     }
 
     [Fact]
@@ -121,17 +128,17 @@ public class EmitterTests
         host.Step();
 
         // On sensor: lit while the cart is in the detector box (z 8.75..11.25, the cart 1.4 m long).
-        Assert.Equal(new[] { "green@9", "off@12" }, Drive(host, cart, lamp, 20f, 4f));
+        Changes(Drive(host, cart, lamp, 20f, 4f), ("green", 8.5f), ("off", 12.1f));
         ShiftE(host, emitter); // entered: a pulse as it comes in (from the far side now)
-        Assert.Equal(new[] { "green@12", "off@12" }, Drive(host, cart, lamp, 10f, 4f));
+        Changes(Drive(host, cart, lamp, 10f, 4f), ("green", 11.95f), ("off", 11.65f));
         ShiftE(host, emitter); // exited: a pulse as it leaves
-        Assert.Equal(new[] { "green@8", "off@7" }, Drive(host, cart, lamp, 0f, 4f));
+        Changes(Drive(host, cart, lamp, 0f, 4f), ("green", 7.75f), ("off", 7.45f));
         ShiftE(host, emitter); // stopped: lit once it stands in the box half a second
         Assert.Empty(Drive(host, cart, lamp, 10f, 2f));
-        Assert.Equal(new[] { "green@10" }, Drive(host, cart, lamp, 10f, 1f));
-        Assert.Equal(new[] { "off@10" }, Drive(host, cart, lamp, 20f, 2f));
+        Changes(Drive(host, cart, lamp, 10f, 1f), ("green", 10f));
+        Changes(Drive(host, cart, lamp, 20f, 2f), ("off", 10.1f));
         ShiftE(host, emitter); // moving: lit while it moves in the box
-        Assert.Equal(new[] { "green@11", "off@10" }, Drive(host, cart, lamp, 10f, 2f).Concat(Drive(host, cart, lamp, 10f, 1f)));
+        Changes(Drive(host, cart, lamp, 10f, 2f).Concat(Drive(host, cart, lamp, 10f, 1f)), ("green", 11.3f), ("off", 10f));
 
         ShiftE(host, emitter); // on sensor again; taking the emitter down ends its signal
         host.StepSeconds(0.5f);
@@ -152,8 +159,8 @@ public class EmitterTests
         Transform player = host.Player.transform;
 
         // Players, zone, present: lit while the player is within range.
-        Assert.Equal(new[] { "green@16" }, Drive(host, player, lamp, 20f, 2f));
-        Assert.Equal(new[] { "off@26" }, Drive(host, player, lamp, 30f, 2f));
+        Changes(Drive(host, player, lamp, 20f, 2f), ("green", 16f));
+        Changes(Drive(host, player, lamp, 30f, 2f), ("off", 26f));
 
         // Monsters: the player is ignored, a creature with an AI counts; Tamed: only once tamed.
         ShiftE(host, emitter);
@@ -164,7 +171,7 @@ public class EmitterTests
         troll.AddComponent<MonsterAI>();
         Character creature = troll.AddComponent<Character>();
         Assert.Empty(Drive(host, player, lamp, 20f, 2f));
-        Assert.Equal(new[] { "green@22" }, Drive(host, troll.transform, lamp, 20f, 2f));
+        Changes(Drive(host, troll.transform, lamp, 20f, 2f), ("green", 22.4f));
         ShiftE(host, emitter);
         host.StepSeconds(1f);
         Assert.Equal("off", Lamp(lamp));
@@ -178,23 +185,23 @@ public class EmitterTests
 
         // Events with the player: entered and exited give a short pulse, stopped and moving follow the walk.
         ShiftE(host, emitter, KeyCode.LeftAlt);
-        Assert.Equal(new[] { "green@22", "off@20" }, Drive(host, player, lamp, 20f, 2f).Concat(Drive(host, player, lamp, 20f, 1.5f)));
+        Changes(Drive(host, player, lamp, 20f, 2f).Concat(Drive(host, player, lamp, 20f, 1.5f)), ("green", 21.6f), ("off", 20f));
         ShiftE(host, emitter, KeyCode.LeftAlt);
-        Assert.Equal(new[] { "green@26", "off@34" }, Drive(host, player, lamp, 40f, 2f));
+        Changes(Drive(host, player, lamp, 40f, 2f), ("green", 26.2f), ("off", 33.8f));
         ShiftE(host, emitter, KeyCode.LeftAlt);
         Drive(host, player, lamp, 20f, 2f);
-        Assert.Equal(new[] { "green@20" }, Drive(host, player, lamp, 20f, 2f));
+        Changes(Drive(host, player, lamp, 20f, 2f), ("green", 20f));
         ShiftE(host, emitter, KeyCode.LeftAlt);
         host.StepSeconds(1.6f);
         Assert.Equal("off", Lamp(lamp));
-        Assert.Equal(new[] { "green@21", "off@22" }, Drive(host, player, lamp, 22f, 1f).Concat(Drive(host, player, lamp, 22f, 2f)));
+        Changes(Drive(host, player, lamp, 22f, 1f).Concat(Drive(host, player, lamp, 22f, 2f)), ("green", 21.24f), ("off", 22f));
 
         // Directional: only the box in front of it (local +Z, 6 m) counts, whatever the range.
         ShiftE(host, emitter, KeyCode.LeftAlt); // present
         ShiftE(host, emitter, KeyCode.LeftControl);
         Drive(host, player, lamp, 17f, 1f);
         Assert.Equal("off", Lamp(lamp));
-        Assert.Equal(new[] { "green@21" }, Drive(host, player, lamp, 24f, 2f));
+        Changes(Drive(host, player, lamp, 24f, 2f), ("green", 21.13f));
     }
 
     [Fact]
@@ -250,6 +257,7 @@ public class EmitterTests
         host.StepSeconds(2f);
         Assert.Equal(new[] { "green", "off" }, new[] { near, held }.Select(Lamp));
 
+        host.Place("railtrackLampReciver_bal", new Vector3(-20f, 0f, 5f)); // emitters look their receivers up again
         ZNetScene.instance.Destroy(emitter);
         host.Step();
         Assert.Equal("off", Lamp(near));

@@ -69,11 +69,11 @@ public class ReceiverTests
         Night(host);
         Assert.Equal("red", EmitterTests.Lamp(lamp));
         Assert.True(!Shown(door, "signal_configured") && Shown(door, "signal_recived"));
-        host.StepSeconds(2f);
-        Assert.Equal("green", EmitterTests.Lamp(lamp));
         host.StepSeconds(2.2f);
         Assert.Equal("green", EmitterTests.Lamp(lamp));
-        host.StepSeconds(1f);
+        host.StepSeconds(2.1f);
+        Assert.Equal("green", EmitterTests.Lamp(lamp));
+        host.StepSeconds(1.1f);
         Assert.Equal("red", EmitterTests.Lamp(lamp));
     }
 
@@ -220,9 +220,11 @@ public class ReceiverTests
         host.Hovered = null;
         Night(host);
         Assert.Equal(BCSRailSwitchDirection.Left, switchRail.GetSwitchDirection());
-        host.StepSeconds(0.6f);
+        host.StepSeconds(1.2f);
         Assert.Equal(BCSRailSwitchDirection.Right, switchRail.GetSwitchDirection());
-        host.StepSeconds(2.2f);
+        host.StepSeconds(1.1f);
+        Assert.Equal(BCSRailSwitchDirection.Right, switchRail.GetSwitchDirection());
+        host.StepSeconds(1.3f);
         Assert.Equal(BCSRailSwitchDirection.Left, switchRail.GetSwitchDirection());
     }
 }

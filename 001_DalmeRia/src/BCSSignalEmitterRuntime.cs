@@ -170,7 +170,9 @@ namespace DalmeRia
 
         private void BroadcastSignalStop(string signalName, string emitterId)
         {
-            var receivers = GetReceiverCache();
+            // The stop goes to the receivers the start went to, not to a new lookup, which may no
+            // longer read the host's name (e.g. once its net view is gone on destroy).
+            var receivers = _receiverCache;
 
             // Same backward walk as the start broadcast, so stale receivers are dropped from the
             // cache while the stop goes out to the rest.
