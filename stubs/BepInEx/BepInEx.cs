@@ -105,9 +105,7 @@ namespace BepInEx.Logging
         private void Write(string level, object data) => Debug.Log($"[{level,-7}:{SourceName,10}] {data}");
         public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogFatal(object data) => Write("Fatal", data);
     }
 }

@@ -42,8 +42,6 @@ public class Character : MonoBehaviour, Hoverable
     protected virtual void Awake() => m_nview = GetComponent<ZNetView>();
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed"));
-    public float GetHealth() => m_health;
-    public bool IsDead() => m_health <= 0f;
     public List<HitData> GetHits() => m_hits;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -72,7 +70,6 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
     public Transform m_eye;
-    public float m_maxInteractDistance = 5f;
     private long m_playerID = 1L;
     private bool m_attached;
     private Transform m_attachPoint;
@@ -96,8 +93,6 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
-    public void SetPlayerID(long id) => m_playerID = id;
-    public string GetPlayerName() => m_name;
     public static List<Player> GetAllPlayers() => s_players;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -122,7 +117,6 @@ public class Player : Humanoid
         if (m_shipControl != null) { m_shipControl.OnUseStop(this); m_shipControl = null; }
     }
     internal void StartShipControl(ShipControlls controls) { m_shipControl = controls; }
-    public bool IsShipControlling() => m_shipControl != null;
     private void FollowAttachPoint()
     {
         if (m_attachPoint == null) return;
@@ -183,4 +177,3 @@ public class GameCamera : MonoBehaviour
 
 public class BaseAI : MonoBehaviour { }
 public class MonsterAI : BaseAI { }
-public class Tameable : MonoBehaviour { }

@@ -28,20 +28,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
-            public int m_maxQuality = 1;
-            public bool m_teleportable = true;
-            public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
-            public bool m_useDurability;
-            public float m_maxDurability = 100f;
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
-        public bool m_equipped;
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
         [NonSerialized] public GameObject m_dropPrefab;
@@ -51,11 +43,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             var copy = (ItemData)MemberwiseClone();
             return copy;
         }
-        public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon;
     }
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     public string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_itemData.m_shared.m_name) : m_itemData.m_shared.m_name;
     public string GetHoverName() => m_itemData.m_shared.m_name;
@@ -98,13 +88,6 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
-    public string GetName() => m_name;
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => CountItems(name) > 0;
-    public ItemDrop.ItemData GetItem(string name) => m_inventory.FirstOrDefault(i => i.m_shared.m_name == name);
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     private Vector2i FreeSlot()
@@ -208,7 +191,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
@@ -250,31 +232,24 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.m_nameHash == nameHash);
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
 }
 
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public Sprite m_icon;
@@ -282,35 +257,12 @@ public class Piece : MonoBehaviour
     public string m_description = "";
     public bool m_enabled = true;
     public PieceCategory m_category = PieceCategory.Misc;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public bool m_groundPiece;
-    public bool m_allowedInDungeons;
-    public bool m_onlyInTeleportArea;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_repairPiece;
-    public bool m_waterPiece;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
-    public bool m_noClipping;
-    public bool m_onlyInBiome;
-    public float m_spaceRequirement;
-    public bool m_targetNonPlayerBuilt = true;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public EffectList m_placeEffect = new EffectList();
-    public GameObject m_destroyedLootPrefab;
     private long m_creator;
 
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0;
-    public bool CanBeRemoved() => m_canBeRemoved;
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
@@ -318,22 +270,13 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
     public float m_extraRangePerLevel = 4f;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
     public Transform m_roofCheckPoint;
-    public Transform m_connectionPoint;
-    public bool m_showBasicRecipies;
     public float m_useDistance = 2f;
-    public int m_useAnimation;
     public GameObject m_areaMarker;
-    public GameObject m_inUseObject;
-    public GameObject m_haveFireObject;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
     public ZNetView m_nview;
     private readonly List<StationExtension> m_attachedExtensions = new List<StationExtension>();
 
@@ -348,7 +291,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public float GetStationBuildRange() => m_rangeBuild + (GetLevel() - 1) * m_extraRangePerLevel;
     public int GetLevel() => 1 + m_attachedExtensions.Count;
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use") : m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool repeat, bool alt) => !repeat && user is Player;
@@ -386,10 +328,8 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 public class StationExtension : MonoBehaviour
 {
     public CraftingStation m_craftingStation;
-    public float m_maxStationDistance = 5f;
     public bool m_stack;
     public GameObject m_connectionPrefab;
-    public Vector3 m_connectionOffset = new Vector3(0f, 0f, 0f);
 }
 
 public class Incinerator : MonoBehaviour

@@ -30,7 +30,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -74,9 +73,6 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
@@ -103,11 +99,7 @@ public class ZNet : MonoBehaviour
     private void Awake() => instance = this;
     private void Update() => m_netTime += Time.deltaTime;
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
-    public bool IsServer() => true;
     public bool IsDedicated() => m_dedicated;
-    public long GetUID() => LocalPeerID;
-    public static bool IsSinglePlayer => true;
 }
 
 public class ZNetView : MonoBehaviour
@@ -116,8 +108,6 @@ public class ZNetView : MonoBehaviour
     /// <summary>Set while the game builds a placement ghost: its network object stays invalid.</summary>
     public static bool m_forceDisableInit;
     public bool m_persistent = true;
-    public bool m_distant;
-    public bool m_syncInitialScale;
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -192,5 +182,4 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
     public void Destroy(GameObject go) => Object.Destroy(go);
-    public bool IsAreaReady(Vector3 point) => true;
 }

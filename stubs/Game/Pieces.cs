@@ -36,7 +36,6 @@ public class EffectList
         }
         return spawned.ToArray();
     }
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
 public class HitData
@@ -188,12 +187,10 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
     public GameObject m_doorObject;
-    public ItemDrop m_keyItem;
     public bool m_canNotBeClosed;
     public bool m_checkGuardStone = true;
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
-    public EffectList m_lockedEffects = new EffectList();
     private ZNetView m_nview;
 
     private void Awake()
@@ -252,7 +249,6 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
     public TooltipCallback m_onHover;
     public string m_hoverText = "";
     public string m_name = "";
-    public float m_holdRepeatInterval = -1f;
 
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, character, null);
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
@@ -282,7 +278,6 @@ public class Smelter : MonoBehaviour
 public class Fermenter : MonoBehaviour
 {
     public string m_name = "Fermentation barrel";
-    public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
 }
@@ -299,7 +294,6 @@ public class Fireplace : MonoBehaviour
 public class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
-    public int m_nrOfSegments = 20;
 }
 
 /// <summary>The behaviours listed are turned off on the placement ghost.</summary>

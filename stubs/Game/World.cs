@@ -55,7 +55,6 @@ public class Localization
         if (string.IsNullOrEmpty(text)) return text;
         return Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
     }
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 }
 
 public class FejdStartup : MonoBehaviour
@@ -115,7 +114,6 @@ public class TextInput : MonoBehaviour
     {
         m_queuedSign = sign; m_topic = topic; m_charLimit = charLimit;
     }
-    public bool IsVisible() => m_queuedSign != null;
     /// <summary>What the game's OK button does.</summary>
     public void Submit(string text)
     {
@@ -168,7 +166,6 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
 {
     public Ship m_ship;
     public Transform m_attachPoint;
-    public float m_maxUseRange = 10f;
     private ZNetView m_nview;
 
     private void Awake()
@@ -183,7 +180,6 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
         long user = m_nview.GetZDO().GetLong(ZDOVars.s_user);
         return user != 0L && Player.GetAllPlayers().Exists(p => p != null && p.GetPlayerID() == user && p.IsAttached());
     }
-    public bool IsLocalUser() => Player.m_localPlayer != null && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_user) == Player.m_localPlayer.GetPlayerID();
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {

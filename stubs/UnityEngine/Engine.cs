@@ -255,8 +255,5 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedTime => time;
-        public static int frameCount => Engine.FrameCount;
     }
 }

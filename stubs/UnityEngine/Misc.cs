@@ -17,24 +17,21 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2
     }
 
-    /// <summary>Keys held now; a key pressed or released this frame reads as down or up until the frame ends.</summary>
+    /// <summary>Keys held now; a key pressed this frame reads as down until the frame ends.</summary>
     public static class Input
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool anyKey => s_held.Count > 0;
         /// <summary>Called by the host (or a test) to press or release a key.</summary>
         public static void SetKey(KeyCode key, bool held)
         {
             if (held && s_held.Add(key)) s_down.Add(key);
-            else if (!held && s_held.Remove(key)) s_up.Add(key);
+            else if (!held) s_held.Remove(key);
         }
         public static void ReleaseAll() { foreach (KeyCode k in s_held.ToList()) SetKey(k, false); }
-        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+        internal static void EndFrame() => s_down.Clear();
     }
 
     public static class Debug
@@ -52,8 +49,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogError(object message) => Write("[Error] ", message);
         public static void LogException(Exception e) => Write("[Exception] ", e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c = default, float duration = 0f) { }
     }
 
     public class Shader : Object
@@ -68,8 +63,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
-        public void SetColor(string property, Color value) => color = value;
-        public void SetFloat(string property, float value) { }
     }
 
     public class Texture : Object { }
@@ -89,17 +82,8 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
     public class Light : Behaviour { public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; }
 
-    public class ParticleSystem : Component
-    {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-    }
 
     public class AudioClip : Object { public float length { get; set; } = 1f; }
 
@@ -116,32 +100,18 @@ namespace UnityEngine
         private bool m_playing;
 
         public bool loop { get => m_Loop; set => m_Loop = value; }
-        public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         public float volume { get => m_Volume; set => m_Volume = value; }
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
-        public AudioClip clip { get => m_Clip; set => m_Clip = value; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get => m_OutputAudioMixerGroup; set => m_OutputAudioMixerGroup = value; }
-        public float spatialBlend { get; set; }
         public bool isPlaying => m_playing && isActiveAndEnabled && (m_Loop || Time.time - m_startedAt < (m_Clip != null ? m_Clip.length : 1f));
         public float time { get => m_playing ? Time.time - m_startedAt : 0f; set => m_startedAt = Time.time - value; }
         public void Play() { m_playing = true; m_startedAt = Time.time; }
         public void Stop() => m_playing = false;
-        public void Pause() => m_playing = false;
-        public void PlayOneShot(AudioClip clip) { }
         private void OnEnable() { if (m_PlayOnAwake && m_Clip != null) Play(); }
         private void OnDisable() => m_playing = false;
     }
 
-    public class Animator : Behaviour
-    {
-        private readonly Dictionary<string, object> m_parameters = new Dictionary<string, object>();
-        public float speed { get; set; } = 1f;
-        public void SetBool(string name, bool value) => m_parameters[name] = value;
-        public bool GetBool(string name) => m_parameters.TryGetValue(name, out object v) && (bool)v;
-        public void SetFloat(string name, float value) => m_parameters[name] = value;
-        public void SetTrigger(string name) => m_parameters[name] = true;
-        public void Play(string stateName) { }
-    }
+    public class Animator : Behaviour { }
 
     public static class Resources
     {
@@ -156,21 +126,15 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main { get; set; }
-        public float fieldOfView { get; set; } = 65f;
     }
 }
 
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
-    public class AudioMixer : Object { }
 }
 
 namespace UnityEngine.SceneManagement
 {
     public struct Scene { public string name { get; internal set; } }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene { name = "main" };
-    }
 }

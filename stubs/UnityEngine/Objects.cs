@@ -15,7 +15,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)] public class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponent : Attribute { public RequireComponent(Type type) { } }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum Space { World, Self }
 
     public class Object
@@ -26,7 +25,6 @@ namespace UnityEngine
         [SerializeField] private string m_name = "";
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceId;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
@@ -198,7 +196,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public class WaitForSeconds : YieldInstruction { internal float m_seconds; public WaitForSeconds(float seconds) { m_seconds = seconds; } }
-    public class WaitForFixedUpdate : YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
@@ -220,6 +217,5 @@ namespace UnityEngine
         public void CancelInvoke() => Engine.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
         public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 }

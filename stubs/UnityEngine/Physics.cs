@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     public struct Bounds
     {
@@ -128,7 +127,6 @@ namespace UnityEngine
     }
 
     /// <summary>No mesh here: a unit box scaled by the transform.</summary>
-    public class MeshCollider : Collider { public bool convex { get; set; } }
 
     public class Rigidbody : Component
     {
@@ -138,7 +136,7 @@ namespace UnityEngine
         [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private bool m_IsKinematic;
         [SerializeField] private float m_MaxAngularVelocity = 7f;
-        internal Vector3 m_force, m_torque;
+        internal Vector3 m_force;
         internal Vector3? m_movePosition;
         internal Quaternion? m_moveRotation;
 
@@ -152,10 +150,6 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -171,39 +165,22 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: velocity += force; break;
             }
         }
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (m_IsKinematic) return;
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) m_torque += mode == ForceMode.Force ? torque / m_Mass : torque;
-            else angularVelocity += mode == ForceMode.Impulse ? torque / m_Mass : torque;
-        }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
         public void MovePosition(Vector3 p) => m_movePosition = p;
         public void MoveRotation(Quaternion r) => m_moveRotation = r;
-        public Vector3 GetPointVelocity(Vector3 p) => velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass);
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
 
         internal void Integrate(float dt)
         {
             if (m_movePosition.HasValue) { transform.position = m_movePosition.Value; m_movePosition = null; }
             if (m_moveRotation.HasValue) { transform.rotation = m_moveRotation.Value; m_moveRotation = null; }
-            if (m_IsKinematic) { m_force = m_torque = Vector3.zero; return; }
+            if (m_IsKinematic) { m_force = Vector3.zero; return; }
             Vector3 v = velocity + (m_force + (m_UseGravity ? Physics.gravity : Vector3.zero)) * dt;
             v *= Mathf.Clamp01(1f - m_Drag * dt);
             velocity = v;
-            Vector3 w = (angularVelocity + m_torque * dt) * Mathf.Clamp01(1f - m_AngularDrag * dt);
+            Vector3 w = angularVelocity * Mathf.Clamp01(1f - m_AngularDrag * dt);
             if (w.magnitude > m_MaxAngularVelocity) w = w.normalized * m_MaxAngularVelocity;
             if ((constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation) w = Vector3.zero;
             angularVelocity = w;
-            m_force = m_torque = Vector3.zero;
+            m_force = Vector3.zero;
             transform.position += v * dt;
             if (w.sqrMagnitude > 0f) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
         }
@@ -225,7 +202,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -238,7 +214,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
         private static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
@@ -263,10 +238,6 @@ namespace UnityEngine
             => Colliders().Where(c => Accept(c, layerMask, q) && Overlaps(c, position, Quaternion.identity, Vector3.one * radius, true)).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, q), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, q).Length > 0;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
 
         private static int Fill(Collider[] found, Collider[] results)
         {
