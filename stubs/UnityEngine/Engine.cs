@@ -113,7 +113,7 @@ namespace UnityEngine
         internal static void Unregister(GameObject go) => s_objects.Remove(go);
         internal static IEnumerable<GameObject> SceneObjects() => s_objects.Where(g => !g.m_destroyed).ToList();
         internal static void Track(Component c) { if (!s_tracked.Contains(c)) s_tracked.Add(c); }
-        internal static IEnumerable<T> Live<T>() => s_tracked.Where(c => !c.m_destroyed && c.gameObject.activeInHierarchy && Lifecycle.IsEnabled(c)).OfType<T>();
+        internal static IEnumerable<T> Live<T>() => s_tracked.Where(Live).OfType<T>();
 
         /// <summary>A new scene: destroys every object not kept with DontDestroyOnLoad.</summary>
         public static void LoadScene()
