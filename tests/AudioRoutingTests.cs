@@ -7,16 +7,16 @@ using Xunit;
 public class AudioRoutingTests
 {
     [Fact]
-    public void LorviRiaSoundsPlayThroughTheGamesSoundEffectGroup()
+    public void LorviRiaSoundsPlayThroughTheGamesAmbientMixerGroup()
     {
         GameHost host = World.Load();
         GameObject drawbridge = host.Scene.GetPrefab("railtrackDrawbridge10m_bal");
         AudioSource prefabSound = drawbridge.transform.Find("drawbridge_animation_audio").GetComponent<AudioSource>();
-        Assert.NotNull(AudioMan.instance.m_sfxMixerGroup);
-        Assert.Same(AudioMan.instance.m_sfxMixerGroup, prefabSound.outputAudioMixerGroup);
+        Assert.NotNull(AudioMan.instance.m_ambientMixer);
+        Assert.Same(AudioMan.instance.m_ambientMixer, prefabSound.outputAudioMixerGroup);
 
         GameObject placed = host.Place("railtrackDrawbridge10m_bal", new Vector3(0f, 0f, 10f));
-        Assert.All(placed.GetComponentsInChildren<AudioSource>(true), s => Assert.Same(AudioMan.instance.m_sfxMixerGroup, s.outputAudioMixerGroup));
+        Assert.All(placed.GetComponentsInChildren<AudioSource>(true), s => Assert.Same(AudioMan.instance.m_ambientMixer, s.outputAudioMixerGroup));
     }
 
     [Fact]
@@ -31,7 +31,7 @@ public class AudioRoutingTests
             Assert.True(AudioRoutingService.DebugLogging);
             int from = Debug.Lines.Count;
             World.Load();
-            Assert.Contains(Debug.Lines.Skip(from), l => l.Contains("[AudioRouting] Routed drawbridge_animation_audio to SFX"));
+            Assert.Contains(Debug.Lines.Skip(from), l => l.Contains("[AudioRouting] Routed drawbridge_animation_audio to Ambient"));
         }
         finally { entry.Value = false; }
         Assert.False(AudioRoutingService.DebugLogging);

@@ -5,10 +5,10 @@ using UnityEngine;
 namespace Brivovel.Shared
 {
     /// <summary>
-    /// Routes the mod's AudioSources to the game's sound-effect mixer group, so the game's volume
-    /// settings apply to them. Process runs at plug-in start, before the game's AudioMan exists, and
-    /// remembers the sources; OnAudioManAwake routes them once the AudioMan is awake. Instances
-    /// placed later are copies of the routed prefabs and keep the group.
+    /// Routes the mod's AudioSources to the game's mixer group for sounds (AudioMan.m_ambientMixer), so
+    /// the game's volume settings apply to them. Process runs at plug-in start, before the game's
+    /// AudioMan exists, and remembers the sources; OnAudioManAwake routes them once the AudioMan is
+    /// awake. Instances placed later are copies of the routed prefabs and keep the group.
     /// </summary>
     public static class AudioRoutingService
     {
@@ -53,16 +53,16 @@ namespace Brivovel.Shared
                 logWarning("[AudioRouting] AudioMan missing; sounds keep their own output.");
                 return;
             }
-            if (audioMan.m_sfxMixerGroup == null)
+            if (audioMan.m_ambientMixer == null)
             {
-                logWarning("[AudioRouting] AudioMan has no sound-effect mixer group; sounds keep their own output.");
+                logWarning("[AudioRouting] AudioMan has no ambient mixer group; sounds keep their own output.");
                 return;
             }
             sources.RemoveAll(source => source == null);
             foreach (AudioSource source in sources)
             {
-                source.outputAudioMixerGroup = audioMan.m_sfxMixerGroup;
-                if (DebugLogging) logDebug($"[AudioRouting] Routed {source.name} to {audioMan.m_sfxMixerGroup.name}");
+                source.outputAudioMixerGroup = audioMan.m_ambientMixer;
+                if (DebugLogging) logDebug($"[AudioRouting] Routed {source.name} to {audioMan.m_ambientMixer.name}");
             }
         }
     }

@@ -65,16 +65,16 @@ public class FejdStartup : MonoBehaviour
     public void SetupGui() { }
 }
 
-/// <summary>The game's sound mixing: the mixer group its sound effects play through.</summary>
+/// <summary>The game's sound mixing: the mixer group sounds play through (set by the game's scene; Awake makes one).</summary>
 public class AudioMan : MonoBehaviour
 {
     public static AudioMan instance;
-    public AudioMixerGroup m_sfxMixerGroup;
+    public AudioMixerGroup m_ambientMixer;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
-        if (m_sfxMixerGroup == null) m_sfxMixerGroup = new AudioMixerGroup { name = "SFX" };
+        if (m_ambientMixer == null) m_ambientMixer = new AudioMixerGroup { name = "Ambient" };
     }
 }
 
