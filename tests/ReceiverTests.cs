@@ -227,4 +227,44 @@ public class ReceiverTests
         host.StepSeconds(1.3f);
         Assert.Equal(BCSRailSwitchDirection.Left, switchRail.GetSwitchDirection());
     }
+
+    [Fact]
+    public void AnUpholdEndsTheEventWhenASecondEmitterJoinedIt()
+    {
+        GameHost host = Signalled(out _);
+        EmitterTests.Name(host, host.Place("daycycleSignalEmitter_bal", new Vector3(0f, 0f, 1f)), "go");
+        GameObject[] pieces =
+        {
+            EmitterTests.PlaceLamp(host, new Vector3(3f, 0f, 0f), "go"),
+            host.Place("railSignalDoor_bal", new Vector3(0f, 0f, 3f)),
+            host.Place("railSignalLiftGate_bal", new Vector3(0f, 0f, -3f)),
+            host.Place("railtrackSwitchLeft_bal", new Vector3(5f, 0f, 0f)),
+            host.Place("railtrackSignalStopReceiver_bal", new Vector3(10f, 0f, 0f)),
+            host.Place("railtrackSpeed_bal", new Vector3(-5f, 0f, 0f)),
+            host.Place("railtrackDrawbridge10m_bal", new Vector3(-15f, 0f, 0f)),
+        };
+        host.Step();
+        foreach (GameObject piece in pieces)
+        {
+            if (piece != pieces[0]) { With(host, KeyCode.LeftShift, () => host.Interact(piece)); host.AnswerText("go"); }
+            host.Hovered = piece;
+            With(host, KeyCode.LeftAlt, () => { for (int i = 0; i < 4; i++) host.Press(KeyCode.Equals); }); // uphold 4 s, past the bridge's and gate's travel
+            host.Hovered = null;
+            host.StepSeconds(0.3f); // the keys reach only the piece looked at in the last 0.25 s
+        }
+        ZDO door = pieces[1].GetComponent<ZNetView>().GetZDO();
+        var gate = pieces[2].GetComponent<BrivovelLiftGate>();
+        BCSRailPiece switchRail = pieces[3].GetComponent<BCSRailPiece>();
+        var stop = pieces[4].GetComponent<BCSRailSignalStopReceiver>();
+        var speed = pieces[5].GetComponent<BCSRailSignalSpeedReciver>();
+        var bridge = pieces[6].GetComponent<BCSDrawbridgeRail>();
+        string State() => $"{EmitterTests.Lamp(pieces[0])} {door.GetInt(ZDOVars.s_state)} {gate.GetState()} {switchRail.GetSwitchDirection()} {stop.IsStopActive()} {speed.GetImpulse()} {bridge.GetState()}";
+
+        Night(host);
+        Assert.Equal("green 1 Opening Right True -5 Raising", State());
+        // The hover names the configured default and its opposite, not the bridge's state now.
+        Assert.Contains("Default: Lowered / passable\n[<color=orange><b>Shift+E</b></color>] Signal: go\nEvent: Raised / blocked", host.Hover(pieces[6]));
+        host.StepSeconds(4.3f);
+        Assert.Equal("off 0 Closing Left False 8 Lowering", State());
+    }
 }

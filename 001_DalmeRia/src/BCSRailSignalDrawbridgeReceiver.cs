@@ -151,14 +151,17 @@ namespace DalmeRia
 
             // Only the first emitter starts the event; later emitters just join the set, so
             // several emitters on the same signal never restart the delay or reapply the event
-            // state. Removing the expiry lets a restarted emitter stay until a fresh hold time is
-            // applied.
+            // state. A join or a restart while the event is on restarts the hold time from now.
             bool wasIdle = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
             _emitterExpireTimes.Remove(emitterId);
             if (wasIdle)
             {
                 BeginEventWithOptionalDelay();
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
 
             UpdateVisuals();
@@ -176,10 +179,11 @@ namespace DalmeRia
                 return;
             }
 
-            // With a hold time set, stop signals are ignored on purpose: emitters then leave only
-            // when their expiry time passes in PruneExpiredEmitters, so the bridge holds the event
-            // state for the full hold time even after the emitter stops.
-            if (GetEventDuration() > 0f)
+            // With a hold time set, stop signals are ignored on purpose once the event has
+            // started: emitters then leave only when their expiry time passes in
+            // PruneExpiredEmitters, so the bridge holds the event state for the full hold time even
+            // after the emitter stops. A stop during the delay still cancels the pending event.
+            if (GetEventDuration() > 0f && !_delayEventPending)
             {
                 return;
             }
@@ -299,9 +303,8 @@ namespace DalmeRia
         {
             _lastHoverTime = Time.time;
             string signal = string.IsNullOrEmpty(GetSignalName()) ? "NULL" : GetSignalName();
-            // Without a drawbridge, the hover text treats the bridge as lowered.
-            BCSDrawbridgeState bridgeState = _drawbridge != null ? _drawbridge.GetState() : BCSDrawbridgeState.Lowered;
-            bool lowered = bridgeState == BCSDrawbridgeState.Lowered || bridgeState == BCSDrawbridgeState.Lowering;
+            // The configured default and its opposite, whatever state an event or a toggle holds now.
+            bool lowered = GetDefaultState() == BCSDrawbridgeSignalState.Lowered;
             string loweredText = lowered ? "Lowered / passable" : "Raised / blocked";
             string raisedText = lowered ? "Raised / blocked" : "Lowered / passable";
             StringBuilder sb = new StringBuilder(256);
@@ -507,7 +510,10 @@ namespace DalmeRia
 
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
-            ApplyUpholdDurationToActiveEmitters();
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             UpdateVisuals();
         }
 

@@ -162,13 +162,17 @@ namespace DalmeRia
             // same signal join the set without restarting the delay or re-applying the mode.
             bool firstEmitter = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
-            // A restarted emitter drops any pending expiry, so it stays active until stopped or
-            // until uphold is applied again when the event fires.
+            // A joining or restarted emitter restarts the uphold from now while the event is on;
+            // during the delay the uphold is applied when the event fires.
             _emitterExpireTimes.Remove(emitterId);
 
             if (firstEmitter)
             {
                 BeginEventWithOptionalDelay();
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
 
             RefreshSignalVisuals();
@@ -184,9 +188,10 @@ namespace DalmeRia
                 return;
             }
 
-            // With a nonzero uphold the stop is ignored, so emitters leave only when their expiry
-            // passes in PruneExpiredEmitters; with zero uphold a stop removes the emitter at once.
-            if (GetUpholdEventDuration() > 0f)
+            // With a nonzero uphold the stop is ignored once the event has fired, so emitters
+            // leave only when their expiry passes in PruneExpiredEmitters; with zero uphold, or
+            // during the delay, a stop removes the emitter at once.
+            if (GetUpholdEventDuration() > 0f && !_delayEventPending)
             {
                 return;
             }
@@ -600,8 +605,8 @@ namespace DalmeRia
             ZDO zdo = GetZdo();
             if (zdo != null) zdo.Set(ZdoUpholdEventDuration, BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration));
             // Re-stamps expiries so a changed uphold takes effect on emitters already active;
-            // setting it to zero clears their expiries.
-            ApplyUpholdDurationToActiveEmitters();
+            // setting it to zero clears their expiries. During the delay it applies when the event fires.
+            if (!_delayEventPending) ApplyUpholdDurationToActiveEmitters();
         }
 
         private void HandleDurationInput()

@@ -177,13 +177,17 @@ namespace DalmeRia
             // without restarting the delay or the uphold timer.
             bool wasEventActive = _activeEmitterIds.Count > 0;
             _activeEmitterIds.Add(emitterId);
-            // A restart from an emitter that was counting down on the uphold timer clears its
-            // expiry, so it now stays active until the next uphold is applied or it is stopped.
+            // A restart from an emitter that was counting down on the uphold timer, or a joining
+            // emitter, restarts the uphold from now while the event is on.
             _emitterExpireTimes.Remove(emitterId);
 
             if (!wasEventActive)
             {
                 BeginEventWithOptionalDelay();
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
 
             ApplyVisualState(GetCurrentStopMode());
@@ -201,9 +205,10 @@ namespace DalmeRia
                 return;
             }
 
-            // With an uphold duration set, a stop signal is ignored and the emitter is removed
-            // only when its expiry time passes in PruneExpiredEmitters.
-            if (GetEventDuration() > 0f)
+            // With an uphold duration set, a stop signal is ignored once the event has fired and
+            // the emitter is removed only when its expiry time passes in PruneExpiredEmitters; a
+            // stop during the delay cancels the pending event.
+            if (GetEventDuration() > 0f && !_delayEventPending)
             {
                 // The uphold timer remains the authority for timed events.
                 return;
@@ -657,9 +662,12 @@ namespace DalmeRia
 
             float duration = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             // Changing the uphold restarts the expiry of every emitter that is active now,
-            // counting from this moment.
+            // counting from this moment; during the delay it starts when the event fires.
             _nview.GetZDO().Set("hl_signal_event_duration", duration);
-            ApplyUpholdDurationToActiveEmitters();
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             ApplyVisualState(GetCurrentStopMode());
         }
 

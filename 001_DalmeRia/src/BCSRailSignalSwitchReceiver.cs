@@ -258,13 +258,17 @@ namespace DalmeRia
             // the delay timer is not restarted.
             bool wasIdle = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
-            // A re-sent start clears any uphold expiry. The expiry is set again only when the
-            // event begins or the uphold is changed.
-            _emitterExpireTimes.Remove(emitterId); // Emitter owns event duration.
+            // A re-sent start or a joining emitter restarts the uphold expiry from now while the
+            // event is on; during the delay it is set when the event begins.
+            _emitterExpireTimes.Remove(emitterId);
 
             if (wasIdle)
             {
                 BeginEventWithOptionalDelay();
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
 
             UpdateVisuals();
@@ -286,9 +290,9 @@ namespace DalmeRia
                 return;
             }
 
-            // When the uphold is positive, stops are ignored and the event ends only by expiry in
-            // PruneExpiredEmitters.
-            if (GetEventDuration() > 0f)
+            // When the uphold is positive, stops are ignored once the event has begun and it ends
+            // only by expiry in PruneExpiredEmitters; a stop during the delay cancels it.
+            if (GetEventDuration() > 0f && !_delayEventPending)
             {
                 // Duration owns the event. Discard normal emitter stop/exit noise until the uphold time expires it.
                 return;
@@ -666,8 +670,12 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
             // A changed uphold restarts every active emitter's expiry from now. An uphold of 0
-            // removes all expiries, so the event then ends only on stops.
-            ApplyUpholdDurationToActiveEmitters();
+            // removes all expiries, so the event then ends only on stops. During the delay the
+            // expiry is set when the event begins.
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             UpdateVisuals();
         }
 

@@ -141,6 +141,10 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             UpdateSignalConfiguredVisual();
         }
 
@@ -156,7 +160,7 @@ namespace DalmeRia
                 return;
             }
 
-            if (GetEventDuration() > 0.0f)
+            if (GetEventDuration() > 0.0f && !_delayEventPending)
             {
                 return;
             }
@@ -292,18 +296,8 @@ namespace DalmeRia
             m_lastHoverTime = Time.time;
             string signal = string.IsNullOrEmpty(GetSignalName()) ? "NULL" : GetSignalName();
 
-            bool isDoorOpen = false;
-            if (_door != null)
-            {
-                ZNetView doorView = _door.GetComponent<ZNetView>();
-                if (doorView != null && doorView.IsValid() && doorView.GetZDO() != null)
-                {
-                    isDoorOpen = doorView.GetZDO().GetInt(ZDOVars.s_state) != 0;
-                }
-            }
-
-            BCSSignalDoorState doorState = isDoorOpen ? BCSSignalDoorState.Open : BCSSignalDoorState.Closed;
-            BCSSignalDoorState eventState = isDoorOpen ? BCSSignalDoorState.Closed : BCSSignalDoorState.Open;
+            BCSSignalDoorState eventState = GetEventState();
+            BCSSignalDoorState doorState = GetOppositeState(eventState);
 
             var sb = new StringBuilder(192);
             sb.Append("\nDefault: ").Append(doorState);
@@ -407,7 +401,10 @@ namespace DalmeRia
 
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
-            ApplyUpholdDurationToActiveEmitters();
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             UpdateSignalConfiguredVisual();
         }
 

@@ -138,12 +138,14 @@ namespace DalmeRia
             // signal join the active set without restarting it.
             bool shouldDelay = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
-            // A restarted emitter loses any pending expiry, so it stays active until uphold is
-            // reapplied or it stops.
+            // A restarted or joining emitter restarts the uphold from now while the event is on;
+            // during the delay the uphold is applied when the event fires.
             _emitterExpireTimes.Remove(emitterId);
 
             if (shouldDelay)
                 BeginEventWithOptionalDelay();
+            else if (!_delayEventPending)
+                ApplyUpholdDurationToActiveEmitters();
 
             UpdateSignalConfiguredVisual();
         }
@@ -158,9 +160,9 @@ namespace DalmeRia
             if (!IsEventActive())
                 return;
 
-            // With uphold duration enabled, individual emitter Stop is intentionally ignored.
-            // The event will stay active until the uphold timer expires.
-            if (GetEventDuration() > 0.0f)
+            // With uphold duration enabled, individual emitter Stop is intentionally ignored once
+            // the event has fired. The event will stay active until the uphold timer expires.
+            if (GetEventDuration() > 0.0f && !_delayEventPending)
                 return;
 
             RemoveActiveEmitter(emitterId);
@@ -369,8 +371,9 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set(ZdoSignalEventDuration, clamped);
             // Changing uphold while an event runs restarts the countdown from now for every active
-            // emitter.
-            ApplyUpholdDurationToActiveEmitters();
+            // emitter; during the delay the countdown starts when the event fires.
+            if (!_delayEventPending)
+                ApplyUpholdDurationToActiveEmitters();
             UpdateSignalConfiguredVisual();
         }
 

@@ -140,13 +140,17 @@ namespace DalmeRia
 
             bool wasInactive = !HasActiveSignalSources();
             _activeEmitterIds.Add(emitterId);
-            // A fresh start from the same emitter cancels its pending hold expiry.
             _emitterExpireTimes.Remove(emitterId);
 
-            // Only the first emitter starts the event; later emitters just join the active set.
+            // Only the first emitter starts the event; later emitters join the active set, and a
+            // join or a fresh start while the event is on restarts the hold expiries from now.
             if (wasInactive)
             {
                 BeginEventWithOptionalDelay(signalName);
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
         }
 
@@ -162,11 +166,11 @@ namespace DalmeRia
                 return;
             }
 
-            // With a hold time set, stop messages are ignored and only expiry removes emitters;
-            // for example, a hold of 10 keeps the event on until 10 s after it started, whenever
-            // the stop arrives.
+            // With a hold time set, stop messages are ignored once the event has started and only
+            // expiry removes emitters; for example, a hold of 10 keeps the event on until 10 s
+            // after it started, whenever the stop arrives. A stop during the delay still counts.
             float holdDuration = GetEventDuration();
-            if (holdDuration > 0f)
+            if (holdDuration > 0f && !_delayEventPending)
             {
                 return;
             }
@@ -183,6 +187,13 @@ namespace DalmeRia
 
             _emitterExpireTimes.Remove(emitterId);
             _activeEmitterIds.Remove(emitterId);
+
+            // While the delay is pending the event has not started: ProcessPendingDelayedEvent
+            // drops it if no emitter is left.
+            if (_delayEventPending)
+            {
+                return;
+            }
 
             if (HasActiveSignalSources())
             {
@@ -565,8 +576,12 @@ namespace DalmeRia
             }
 
             zdo.Set("hl_signal_event_duration", clamped);
-            // A new duration restarts the expiry timers of the currently active emitters from now.
-            ApplyUpholdDurationToActiveEmitters();
+            // A new duration restarts the expiry timers of the currently active emitters from now;
+            // while the delay is pending they start when the event fires.
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
         }
 
         private void RPC_SetDefaultState(long sender, bool state)

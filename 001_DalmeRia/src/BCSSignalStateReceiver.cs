@@ -252,13 +252,17 @@ namespace DalmeRia
             // or pending event without restarting it.
             bool wasEmpty = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
-            // A (re)starting emitter loses any pending expiry. Its timer is only set again when
-            // ApplyUpholdDurationToActiveEmitters runs.
+            // A (re)starting emitter restarts the uphold timers from now while the event is on;
+            // during the delay they are set when the event fires.
             _emitterExpireTimes.Remove(emitterId);
 
             if (wasEmpty)
             {
                 BeginEventWithOptionalDelay();
+            }
+            else if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
             }
 
             UpdateSignalConfiguredVisual();
@@ -274,9 +278,10 @@ namespace DalmeRia
                 return;
             }
 
-            // With an uphold time, stop signals are ignored and only expiry removes emitters. A
-            // stop never cuts the hold short.
-            if (GetEventDuration() > 0f)
+            // With an uphold time, stop signals are ignored once the event has fired and only
+            // expiry removes emitters. A stop never cuts the hold short, but one during the delay
+            // cancels the pending event.
+            if (GetEventDuration() > 0f && !_delayEventPending)
             {
                 // Duration-limited signal: let the uphold time run its full
                 // course. The expiry scan will take care of the cleanup.
@@ -662,8 +667,12 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
             // Changing the uphold restarts every active emitter's window from now with the new
-            // length. Setting it to 0 clears all timers.
-            ApplyUpholdDurationToActiveEmitters();
+            // length. Setting it to 0 clears all timers. During the delay the windows start when
+            // the event fires.
+            if (!_delayEventPending)
+            {
+                ApplyUpholdDurationToActiveEmitters();
+            }
             UpdateSignalConfiguredVisual();
         }
 
