@@ -131,6 +131,27 @@ public class SteamBoatTests
     }
 
     [Fact]
+    public void KeysAtAnotherHelmLeaveTheBoatSomeoneElseSteers()
+    {
+        Board();
+        ZDO theirs = Zdo;
+        host.Give("Coal", 2);
+        host.Interact(boiler);
+        host.Player.AttachStop();
+        Player other = new GameObject("Other").AddComponent<Player>();
+        other.SetPlayerID(2L);
+        Assert.True(boat.transform.Find("rudder").GetComponent<ShipControlls>().Interact(other, false, false));
+        theirs.SetOwner(2L);
+
+        Board(host.Place("SteamBoat_Piece", new Vector3(20f, 30f, 0f)));
+        host.Interact(boiler);
+        Press(KeyCode.W, 2);
+        Assert.Equal(2, Gear);
+        Assert.Equal(0, theirs.GetInt("steam_throttle"));
+        Assert.False(theirs.IsOwner());
+    }
+
+    [Fact]
     public void CtrlShiftDShowsTheDebugBlock()
     {
         Board();

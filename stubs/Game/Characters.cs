@@ -93,6 +93,7 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
+    public void SetPlayerID(long playerID) => m_playerID = playerID;
     public static List<Player> GetAllPlayers() => s_players;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)

@@ -248,7 +248,7 @@ namespace SteamBoatMod
             if (player == null || m_ship == null) return false;
             ShipControlls c = m_ship.m_shipControlls;
             if (c == null) return false;
-            return c.HaveValidUser() && player.IsAttached();
+            return c.HaveValidUser() && player.IsAttached() && m_nview.GetZDO().GetLong("user", 0L) == player.GetPlayerID();
         }
 
         private void EnsureOwnership()
