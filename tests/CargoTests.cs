@@ -121,6 +121,16 @@ public class CargoTests
     }
 
     [Fact]
+    public void UnloaderWithNothingToDropIsNotLeftRunning()
+    {
+        GameObject rail = Line("railtrackUnload_bal")[0];
+        host.Interact(rail);
+        RunToStop();
+        Assert.Empty(Drops());
+        Assert.False(rail.GetComponent<BCSRailUnloader>().IsUnloadRunning());
+    }
+
+    [Fact]
     public void TransferSettingsCycleTheModeAndFilterAndAreLockedWhileATransferRuns()
     {
         GameObject rail = Line("railtrackContainer_bal")[0];

@@ -282,7 +282,10 @@ namespace DalmeRia
                 ReleaseJobs();
             }
 
-            _unloadRoutine = StartCoroutine(UnloadRoutine(trainCarts, stopTimerSeconds));
+            // A routine with nothing to drop ends on its first step and has already cleared the
+            // handle in its finally block; only one still holding its jobs keeps the handle.
+            Coroutine routine = StartCoroutine(UnloadRoutine(trainCarts, stopTimerSeconds));
+            if (_jobs.Count > 0) _unloadRoutine = routine;
         }
 
         // Collects valid train cart containers before any unloading starts.
