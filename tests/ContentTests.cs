@@ -198,6 +198,29 @@ public class ContentTests
     }
 
     [Fact]
+    public void MalformedTranslationFileIsReportedAndTheOtherFilesStillLoad()
+    {
+        World.Load();
+        string folder = Path.Combine(World.ConfigPath, "LorviRia-translation");
+        string broken = Path.Combine(folder, "Broken.json"), german = Path.Combine(folder, "German.json");
+        File.WriteAllText(broken, "{\"piece_railtrack_bal\": ");
+        File.WriteAllText(german, "{\"piece_railtrack_bal\": \"Schiene\"}");
+        try
+        {
+            Launch.jsonLoader.loadJson();
+            Assert.Contains("[Error] LorviRia: Loading FAILED file: " + broken, Debug.Lines);
+            World.Load("German");
+            Assert.Equal("Schiene", Localization.instance.Localize("$piece_railtrack_bal"));
+        }
+        finally
+        {
+            File.Delete(broken);
+            File.Delete(german);
+            BrivovelTranslator.translations.Clear();
+        }
+    }
+
+    [Fact]
     public void ShaderFixGivesPlaceholderMaterialsTheGamesShaderOnTheFirstSceneBootOnly()
     {
         GameHost host = World.Load();

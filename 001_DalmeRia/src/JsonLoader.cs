@@ -82,8 +82,17 @@ namespace DalmeRia
             {
                 string temp = Path.GetFileNameWithoutExtension(path);
                 string json = File.ReadAllText(path);
-                // A malformed file throws here and ends the loop, so later files are not loaded.
-                JsonData jsonData = JsonMapper.ToObject(json);
+                JsonData jsonData;
+                try
+                {
+                    jsonData = JsonMapper.ToObject(json);
+                }
+                catch (JsonException)
+                {
+                    // A malformed file is reported and skipped, so the later files still load.
+                    Debug.LogError((object)("LorviRia: Loading FAILED file: " + path));
+                    continue;
+                }
                 Dictionary<string, string> item = new Dictionary<string, string>();
                 foreach (string key in jsonData.Keys)
                 {
