@@ -454,15 +454,15 @@ public class ModResourceLoader
             return null;
         }
 
-        using var stream = execAssembly.GetManifestResourceStream(resourceName);
+        var stream = execAssembly.GetManifestResourceStream(resourceName);
         if (stream == null)
         {
             Debug.LogError("[BCS] Embedded resource stream could not be opened: " + resourceName);
             return null;
         }
 
-        // The stream is disposed when this method returns, which happens right after
-        // LoadFromStream completes.
+        // The stream is left open: the bundle reads its assets from it for as long as it is
+        // loaded.
         return AssetBundle.LoadFromStream(stream);
     }
 
