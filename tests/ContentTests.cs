@@ -236,6 +236,10 @@ public class ContentTests
             World.Load();
             Assert.Equal("Brivovel/Glow", material.shader.name);
             Assert.Contains("[Warning] Shader not found Custom/Glow", Debug.Lines);
+            material.shader = new Shader("Brivovel/Standard Surface");
+            Launch.hasSpawned = false;
+            World.Load();
+            Assert.Equal("Particles/Standard Surface2", material.shader.name);
         }
         finally
         {

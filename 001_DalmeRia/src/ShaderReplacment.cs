@@ -238,7 +238,8 @@ public class ShaderReplacment
         if (name.Contains("Standard Surface"))
         {
             newName = name.Replace("Custom", "Particles");
-            newName = newName.Replace("Standard Surface2", "Standard Surface");
+            newName = newName.Replace("Standard Surface", "Standard Surface2");
+            newName = newName.Replace("Standard Surface22", "Standard Surface2");
         }
         if (name.Contains("Standard Unlit"))
         {

@@ -36,7 +36,7 @@ public static class GameContent
         s_items = new List<GameObject>();
         s_prefabs = new List<GameObject>();
         s_recipes = new List<Recipe>();
-        Shaders = new AssetBundle("shaders", new[] { new Shader("Custom/Piece"), new Shader("Custom/Creature"), new Shader("Custom/Vegetation"), new Shader("Standard") });
+        Shaders = new AssetBundle("shaders", new[] { new Shader("Custom/Piece"), new Shader("Custom/Creature"), new Shader("Custom/Vegetation"), new Shader("Particles/Standard Surface2"), new Shader("Standard") });
 
         foreach (string name in ItemNames) s_items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, 50));
         foreach (string name in ToolNames)
