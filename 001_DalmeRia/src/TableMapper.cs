@@ -99,6 +99,7 @@ public class TableMapper
         artisian = FindStation("piece_artisanstation");
         runeforge = FindStation("piece_runeforge_bal");
         magetable = FindStation("piece_magetable");
+        tannery = FindStation("piece_tannery_bal");
         fletcher = FindStation("piece_fletcher_bal");
         shamantable = FindStation("piece_shamantable_bal");
         foodtable = FindStation("piece_preptable");
