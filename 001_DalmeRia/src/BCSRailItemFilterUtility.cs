@@ -87,12 +87,13 @@ namespace DalmeRia
             if (item == null || item.m_shared == null)
                 return false;
 
+            // None is checked first, since Normalize turns it into All.
+            if (filter == BCSRailUnloadFilter.None)
+                return false;
+
             // Unknown values become All, so a bad stored filter lets everything through rather
             // than nothing.
             filter = Normalize(filter);
-
-            if (filter == BCSRailUnloadFilter.None)
-                return false;
 
             if (filter == BCSRailUnloadFilter.All)
                 return true;
