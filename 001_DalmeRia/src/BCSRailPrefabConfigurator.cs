@@ -21,7 +21,6 @@ namespace DalmeRia
                 return;
             }
 
-            BCSRailPiece rail = BCSPrefabFind.GetOrAdd<BCSRailPiece>(prefab);
             // The Smelter is read before any settings are applied, because the defaults take their
             // objects and effects from it.
             Smelter smelter = prefab.GetComponent<Smelter>();
@@ -32,6 +31,7 @@ namespace DalmeRia
                 return;
             }
 
+            BCSRailPiece rail = BCSPrefabFind.GetOrAdd<BCSRailPiece>(prefab);
             // Order matters: defaults first, so the per-type settings in ApplyRailType override
             // them, and ghost setup last, so it sees every component the type step added.
             ApplyRailDefaults(prefab, rail, smelter);
