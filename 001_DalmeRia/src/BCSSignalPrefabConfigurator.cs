@@ -316,7 +316,7 @@ namespace DalmeRia
 
             receiver.m_signalActiveObject =
                 BCSPrefabFind.FindGameObjectDeep(prefab, "signal_recived") ??
-                BCSPrefabFind.FindGameObjectDeep(prefab, "signal_recived");
+                BCSPrefabFind.FindGameObjectDeep(prefab, "SignalReceived");
 
             ConfigureDisableInPlacementGhost(prefab, receiver);
         }
@@ -382,7 +382,7 @@ namespace DalmeRia
 
             receiver.m_signalActiveObject =
                 BCSPrefabFind.FindGameObjectDeep(prefab, "signal_recived") ??
-                BCSPrefabFind.FindGameObjectDeep(prefab, "signal_recived");
+                BCSPrefabFind.FindGameObjectDeep(prefab, "SignalReceived");
                 
             receiver.m_name = "Signal Lift Gate Receiver";
             receiver.m_defaultEventDuration = 0f;
