@@ -149,6 +149,25 @@ public class EmitterTests
     }
 
     [Fact]
+    public void RailEmitterPulsesOnEnterAndExitAlsoWhenItsTriggerReportsTheCartBetweenTicks()
+    {
+        GameHost host = World.Load();
+        host.Place("railtrack4m_bal", new Vector3(0f, 0f, 10f));
+        GameObject emitter = host.Place("railtrackSignalEmitter_bal", new Vector3(1.2f, 0f, 10f));
+        host.StepSeconds(0.5f);
+        Name(host, emitter, "rail");
+        GameObject lamp = PlaceLamp(host, new Vector3(3f, 0f, 10f), "rail");
+        Transform cart = host.Place("RailCargoWagon_bal", new Vector3(0f, 0.2f, 0f)).transform;
+        cart.gameObject.AddComponent<Rigidbody>().isKinematic = true; // the detector's trigger hears a moving body
+        host.Step();
+
+        ShiftE(host, emitter); // entered
+        Changes(Drive(host, cart, lamp, 20f, 4f), ("green", 8.5f), ("off", 9f));
+        ShiftE(host, emitter); // exited
+        Changes(Drive(host, cart, lamp, 0f, 4f), ("green", 7.75f), ("off", 7.45f));
+    }
+
+    [Fact]
     public void PresenceEmitterSignalsForItsTargetInItsShapePerEvent()
     {
         GameHost host = World.Load();

@@ -859,16 +859,6 @@ namespace DalmeRia
             _enteredThisTick = false;
             _exitedThisTick = false;
 
-            // Snapshots last tick's membership so entries and exits can be found by set difference
-            // after the rebuild.
-            _previousCartsInside.Clear();
-
-            for (int i = 0; i < _cartsInside.Count; i++)
-            {
-                BCSCartRoot cart = _cartsInside[i];
-                if (cart != null) _previousCartsInside.Add(cart);
-            }
-
             // Membership is rebuilt from the physics overlap every tick. This replaces whatever
             // the trigger relay callbacks added between ticks, so the overlap is the authority and
             // the relay counts only bridge the time between scans.
@@ -926,6 +916,17 @@ namespace DalmeRia
                     _exitedThisTick = true;
                     _lastCartPositions.Remove(ec);
                 }
+            }
+
+            // Snapshots this tick's rebuilt membership so the next tick finds entries and exits by
+            // set difference. It is not taken from the list at the next tick's start, because the
+            // relay callbacks have already added or removed the cart there.
+            _previousCartsInside.Clear();
+
+            for (int i = 0; i < _cartsInside.Count; i++)
+            {
+                BCSCartRoot cart = _cartsInside[i];
+                if (cart != null) _previousCartsInside.Add(cart);
             }
         }
 
