@@ -94,14 +94,16 @@ namespace DalmeRia
             if (_host == null)
                 return;
 
-            _activeSignalName = BCSSignalUtility.SafeSignalName(signalName);
-            if (string.IsNullOrEmpty(_activeSignalName))
+            string safeName = BCSSignalUtility.SafeSignalName(signalName);
+            if (string.IsNullOrEmpty(safeName))
             {
                 // A name that sanitizes to empty is treated as a stop, so the emitter is marked
-                // inactive and the previous active name is cleared.
+                // inactive and the previous active name gets its stop and is cleared.
                 StopSignalEmission(_activeSignalName);
                 return;
             }
+
+            _activeSignalName = safeName;
 
             _host.SetSignalEmitterActive(true);
 
