@@ -168,6 +168,29 @@ public class EmitterTests
     }
 
     [Fact]
+    public void RailEmitterShrunkWhileSignallingStillStopsTheLampNowOutOfRange()
+    {
+        GameHost host = World.Load();
+        host.Place("railtrack4m_bal", new Vector3(0f, 0f, 10f));
+        GameObject emitter = host.Place("railtrackSignalEmitter_bal", new Vector3(1.2f, 0f, 10f));
+        host.StepSeconds(0.5f);
+        Name(host, emitter, "rail");
+        GameObject lamp = PlaceLamp(host, new Vector3(5f, 0f, 10f), "rail");
+        Transform cart = host.Place("RailCargoWagon_bal", new Vector3(0f, 0.2f, 10f)).transform;
+        host.StepSeconds(0.5f);
+        Assert.Equal("green", Lamp(lamp));
+
+        host.Hovered = emitter;
+        host.Press(KeyCode.Minus);
+        host.Press(KeyCode.Minus); // range 3 m: the lamp, 3.8 m away, is out of it now
+        Assert.Contains("Receivers: 0", host.Hover(emitter));
+        host.Hovered = null;
+        cart.position = new Vector3(0f, 0.2f, 0f);
+        host.StepSeconds(0.5f);
+        Assert.Equal("off", Lamp(lamp));
+    }
+
+    [Fact]
     public void PresenceEmitterSignalsForItsTargetInItsShapePerEvent()
     {
         GameHost host = World.Load();

@@ -13,6 +13,7 @@ namespace DalmeRia
 
         private bool _receiverCacheValid;
         private readonly List<IBCSSignalReceiver> _receiverCache = new List<IBCSSignalReceiver>(32);
+        private readonly List<IBCSSignalReceiver> _previousReceivers = new List<IBCSSignalReceiver>(32);
 
         private string _activeSignalName = string.Empty;
         private string _activeEmitterId = string.Empty;
@@ -43,6 +44,10 @@ namespace DalmeRia
 
         public void RefreshReceiverCache()
         {
+            // While a signal runs, the receivers its start went to are kept aside, so those the new
+            // lookup no longer finds (e.g. once the range shrank) still get its stop below.
+            _previousReceivers.Clear();
+            if (!string.IsNullOrEmpty(_activeSignalName)) _previousReceivers.AddRange(_receiverCache);
             _receiverCache.Clear();
 
             // With no host the cache is marked valid but empty, so later calls return zero
@@ -63,6 +68,13 @@ namespace DalmeRia
                 _receiverCache);
 
             _receiverCacheValid = true;
+
+            for (int i = 0; i < _previousReceivers.Count; i++)
+            {
+                var receiver = _previousReceivers[i];
+                if (!_receiverCache.Contains(receiver) && BCSSignalRegistry.IsValidReceiver(receiver))
+                    receiver.RequestSignalStop(_activeSignalName, _activeEmitterId);
+            }
         }
 
         public void InvalidateReceiverCache()
