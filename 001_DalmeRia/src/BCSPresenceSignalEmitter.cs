@@ -833,7 +833,7 @@ namespace DalmeRia
                 StopSignal(_activeSignalName);
 
             _previousCondition = false;
-            _previousOccupied = false;
+            _previousOccupied = _records.Count > 0;
             _occupiedStillTime = 0f;
 
             ResetMovementCache();
