@@ -308,7 +308,13 @@ namespace DalmeRia
         public static int GetPresenceEmitterCount()
         {
             CleanupInvalidReferences();
-            return Emitters.Count;
+            int count = 0;
+            for (int i = 0; i < Emitters.Count; i++)
+            {
+                if (Emitters[i] is BCSPresenceSignalEmitter)
+                    count++;
+            }
+            return count;
         }
 
         public static int GetReceiverCount()
