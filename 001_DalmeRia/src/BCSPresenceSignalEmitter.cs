@@ -487,6 +487,10 @@ namespace DalmeRia
                 UpdateTriggerObjects();
 
             ReconcilePresenceByOverlap();
+            // Records rebuilt under a new target or shape are the new baseline, so the change
+            // itself is neither an entry nor an exit.
+            if (clearRecords)
+                _previousOccupied = _records.Count > 0;
 
             if (_nview != null && _nview.IsValid() && _nview.IsOwner())
                 UpdateSignalState();
