@@ -85,6 +85,22 @@ public class CartTests
         Assert.True(Vector3.Distance(second.transform.position, go.transform.position) >= 1.74f);
     }
 
+    [Fact]
+    public void WagonSetNearTheEndOfACurveFacesTheWayItWasHeadedThere()
+    {
+        GameHost host = World.Load();
+        BCSRailPiece curve = host.Place("railtrackTurnRight45_bal", Vector3.zero).GetComponent<BCSRailPiece>();
+        host.Step();
+        Assert.True(curve.GetPose(curve.GetLength() * 0.85f, out Vector3 pos, out Quaternion rot));
+
+        // Headed 80 degrees off the track there: along it, though against the curve's start.
+        GameObject go = host.Place("RailCargoWagon_bal", pos + Vector3.up * 0.3f, Quaternion.Euler(0f, rot.eulerAngles.y + 80f, 0f));
+        host.StepSeconds(0.25f);
+        Assert.Equal(curve.GetRailId(), go.GetComponent<BCSCartRoot>().GetCurrentRailId());
+        Assert.False(go.GetComponent<BCSCartRoot>().IsReversedOnRail());
+        Assert.True(Vector3.Dot(go.transform.forward, rot * Vector3.forward) > 0.9f);
+    }
+
     // ---------------------------------------------------------------- 2. coupling
 
     [Fact]

@@ -59,8 +59,8 @@ namespace DalmeRia
             }
 
             // The cart faces against the rail when its flat heading points away from the rail's
-            // forward at the start of the rail.
-            bool reversed = ShouldPlaceReversed(rail);
+            // forward at the snap point.
+            bool reversed = ShouldPlaceReversed(rail, distance);
 
             if (m_preventOverlap)
             {
@@ -162,9 +162,9 @@ namespace DalmeRia
             return bestRail != null;
         }
 
-        private bool ShouldPlaceReversed(BCSRailPiece rail)
+        private bool ShouldPlaceReversed(BCSRailPiece rail, float distance)
         {
-            if (!rail.TryGetForwardAtDistance(0f, out Vector3 railForward))
+            if (!rail.TryGetForwardAtDistance(distance, out Vector3 railForward))
             {
                 railForward = rail.transform.forward;
             }
