@@ -200,6 +200,27 @@ public class CartTests
     }
 
     [Fact]
+    public void WheelsKeepTurningWhileTheTrainRunsAtASteadySpeed()
+    {
+        GameHost host = World.Load();
+        for (int i = 0; i < 4; i++) host.Place("railtrack8m_bal", new Vector3(0f, 0f, 8f * i));
+        host.Step();
+        using (Config("Train", "MaximumTrainSpeed", 6f))
+        {
+            BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 0.3f);
+            host.Interact(power.m_engineSwitch.gameObject);
+            host.StepSeconds(0.2f);
+            Transform wheel = power.m_wheelAnimators[0];
+            for (int i = 0; i < 100; i++)
+            {
+                Quaternion before = wheel.localRotation;
+                host.Step();
+                Assert.True(Quaternion.Angle(before, wheel.localRotation) > 10f, "frame " + i);
+            }
+        }
+    }
+
+    [Fact]
     public void TrainRunsFasterOnStraightsAndSpeedRailsSlowerUphillAndOverSwitchCrossingAndJump()
     {
         GameHost host = World.Load();

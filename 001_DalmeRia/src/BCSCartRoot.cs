@@ -2271,7 +2271,7 @@ namespace DalmeRia
             CalculateWheelAnimationState(out newForward, out newBackward, out newAnimSpeed);
 
             // Speed changes of 0.01 or less are ignored, so a small drift in the smoothed speed
-            // does not reapply the state every frame.
+            // does not replace the stored state; the wheels still turn with this frame's motion.
             bool animationChanged =
                 newForward != _lastWheelForward ||
                 newBackward != _lastWheelBackward ||
@@ -2279,6 +2279,7 @@ namespace DalmeRia
 
             if (!animationChanged)
             {
+                ApplyWheelAnimationState(_lastWheelForward, _lastWheelBackward, _lastAppliedWheelAnimSpeed);
                 return;
             }
 
