@@ -310,6 +310,29 @@ public class CartTests
     }
 
     [Fact]
+    public void TrainStartedRightAfterAStopShowsMovingAgainNotHalting()
+    {
+        GameHost host = World.Load();
+        Straight(host, 4);
+        GameObject stop = host.Place("railtrackControl_bal", new Vector3(0f, 0f, 16f));
+        for (int i = 5; i < 9; i++) host.Place("railtrack4m_bal", new Vector3(0f, 0f, 4f * i));
+        host.Step();
+        host.Hold(KeyCode.LeftAlt);
+        host.Interact(stop);
+        host.Release(KeyCode.LeftAlt);
+        BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 8.3f);
+
+        host.Interact(power.m_engineSwitch.gameObject);
+        StepUntil(host, () => !power.IsRunning(), 3f);
+        Assert.True(power.m_isHaltingObject.activeSelf);
+        host.Interact(power.m_engineSwitch.gameObject);
+        host.StepSeconds(1.5f);
+        Assert.True(power.IsRunning());
+        Assert.True(power.m_isMovingObject.activeSelf);
+        Assert.False(power.m_isHaltingObject.activeSelf);
+    }
+
+    [Fact]
     public void TrainStopsForAnObstacleAnotherTrainAndARaisedDrawbridgeAndGoesOnWhenItIsDown()
     {
         GameHost host = World.Load();

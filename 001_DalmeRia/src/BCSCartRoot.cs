@@ -254,8 +254,8 @@ namespace DalmeRia
         }
 
         /// <summary>
-        /// Moving carts update wheels and couplers every frame. Idle carts only check their state
-        /// and refresh couplers on a timer.
+        /// Moving carts check their state and update wheels and couplers every frame. Idle carts
+        /// only check their state and refresh couplers on a timer.
         /// </summary>
         private void Update()
         {
@@ -264,6 +264,7 @@ namespace DalmeRia
 
             if (movingNow)
             {
+                UpdateVisualState();
                 UpdateWheelAnimationDirection();
                 UpdateWheelAnimationSpeed();
                 UpdateAnimationState();
