@@ -310,6 +310,29 @@ public class CartTests
     }
 
     [Fact]
+    public void SignalStopRailSetToNoneWhileATrainBrakesForItLetsTheTrainGoOn()
+    {
+        GameHost host = World.Load();
+        Straight(host, 4);
+        GameObject signal = host.Place("railtrackSignalStopReceiver_bal", new Vector3(0f, 0f, 16f));
+        for (int i = 5; i < 9; i++) host.Place("railtrack4m_bal", new Vector3(0f, 0f, 4f * i));
+        host.Step();
+        host.Interact(signal);
+        Assert.Equal("Default stop: Both", host.LastMessage);
+        BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 8.3f);
+
+        host.Interact(power.m_engineSwitch.gameObject);
+        StepUntil(host, () => power.IsHalting(), 3f);
+        host.Step(2);
+        for (int i = 0; i < 3; i++) host.Interact(signal);
+        Assert.Equal("Default stop: None", host.LastMessage);
+        Assert.True(power.IsRunning());
+        StepUntil(host, () => !power.IsRunning(), 1f);
+        Assert.Equal(16f, power.transform.position.z, 2);
+        StepUntil(host, () => power.IsRunning(), 0.5f);
+    }
+
+    [Fact]
     public void TrainStartedRightAfterAStopShowsMovingAgainNotHalting()
     {
         GameHost host = World.Load();

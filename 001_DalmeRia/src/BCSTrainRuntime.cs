@@ -393,7 +393,7 @@ namespace DalmeRia
         /// <summary>
         /// Releases a held signal stop once the signal on the stop rail clears. The hold is dropped
         /// if the rail or signal can no longer be found, or if something else already started the
-        /// train.
+        /// train; a train still braking toward the stop keeps it.
         /// </summary>
         private void UpdateSignalStopResume()
         {
@@ -405,7 +405,8 @@ namespace DalmeRia
 
             if (m_engineRoot.IsRunning())
             {
-                ClearSignalStop();
+                if (!_pendingSoftStop)
+                    ClearSignalStop();
                 return;
             }
 
@@ -527,7 +528,8 @@ namespace DalmeRia
 
         /// <summary>
         /// Starts the train again once the drawbridge on the stop rail is passable. The hold is
-        /// dropped if the rail or bridge is gone or the train is already running.
+        /// dropped if the rail or bridge is gone or the train is already running, unless it is
+        /// still braking toward the stop.
         /// </summary>
         private void UpdateDrawbridgeStopResume()
         {
@@ -539,7 +541,8 @@ namespace DalmeRia
 
             if (m_engineRoot.IsRunning())
             {
-                ClearDrawbridgeStop();
+                if (!_pendingSoftStop)
+                    ClearDrawbridgeStop();
                 return;
             }
 
