@@ -485,9 +485,8 @@ namespace DalmeRia
                 return;
             }
 
-            // Reached when the found rail is neither a switch nor a drawbridge rail by the piece's
-            // own checks, even though IsControllableRail accepted it, for example a drawbridge
-            // component that only sits on a child.
+            // Reached only if the found rail is neither a switch nor a drawbridge rail by the
+            // piece's own checks, which IsControllableRail already requires.
             if (player != null)
             {
                 player.Message(
@@ -712,14 +711,8 @@ namespace DalmeRia
                 return true;
             }
 
-            // A drawbridge component may sit on the rail itself or on a child, including an
-            // inactive one, and both are accepted.
-            BCSDrawbridgeRail drawbridge = rail.GetComponent<BCSDrawbridgeRail>();
-
-            if (drawbridge == null)
-            {
-                drawbridge = rail.GetComponentInChildren<BCSDrawbridgeRail>(true);
-            }
+            // Only a drawbridge on the rail itself counts, the one the toggle and the train use.
+            BCSDrawbridgeRail drawbridge = rail.GetDrawbridge();
 
             return drawbridge != null && drawbridge.IsDrawbridgeRail();
         }
