@@ -85,6 +85,22 @@ public class CartTests
         Assert.True(Vector3.Distance(second.transform.position, go.transform.position) >= 1.74f);
     }
 
+    [Fact]
+    public void WagonSetNearTheEndOfACurveFacesTheWayItWasHeadedThere()
+    {
+        GameHost host = World.Load();
+        BCSRailPiece curve = host.Place("railtrackTurnRight45_bal", Vector3.zero).GetComponent<BCSRailPiece>();
+        host.Step();
+        Assert.True(curve.GetPose(curve.GetLength() * 0.85f, out Vector3 pos, out Quaternion rot));
+
+        // Headed 80 degrees off the track there: along it, though against the curve's start.
+        GameObject go = host.Place("RailCargoWagon_bal", pos + Vector3.up * 0.3f, Quaternion.Euler(0f, rot.eulerAngles.y + 80f, 0f));
+        host.StepSeconds(0.25f);
+        Assert.Equal(curve.GetRailId(), go.GetComponent<BCSCartRoot>().GetCurrentRailId());
+        Assert.False(go.GetComponent<BCSCartRoot>().IsReversedOnRail());
+        Assert.True(Vector3.Dot(go.transform.forward, rot * Vector3.forward) > 0.9f);
+    }
+
     // ---------------------------------------------------------------- 2. coupling
 
     [Fact]
@@ -184,6 +200,27 @@ public class CartTests
     }
 
     [Fact]
+    public void WheelsKeepTurningWhileTheTrainRunsAtASteadySpeed()
+    {
+        GameHost host = World.Load();
+        for (int i = 0; i < 4; i++) host.Place("railtrack8m_bal", new Vector3(0f, 0f, 8f * i));
+        host.Step();
+        using (Config("Train", "MaximumTrainSpeed", 6f))
+        {
+            BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 0.3f);
+            host.Interact(power.m_engineSwitch.gameObject);
+            host.StepSeconds(0.2f);
+            Transform wheel = power.m_wheelAnimators[0];
+            for (int i = 0; i < 100; i++)
+            {
+                Quaternion before = wheel.localRotation;
+                host.Step();
+                Assert.True(Quaternion.Angle(before, wheel.localRotation) > 10f, "frame " + i);
+            }
+        }
+    }
+
+    [Fact]
     public void TrainRunsFasterOnStraightsAndSpeedRailsSlowerUphillAndOverSwitchCrossingAndJump()
     {
         GameHost host = World.Load();
@@ -270,6 +307,52 @@ public class CartTests
         host.StepSeconds(5f);
         Assert.False(power.IsRunning());
         Assert.Equal(40f, power.transform.position.z, 2);
+    }
+
+    [Fact]
+    public void SignalStopRailSetToNoneWhileATrainBrakesForItLetsTheTrainGoOn()
+    {
+        GameHost host = World.Load();
+        Straight(host, 4);
+        GameObject signal = host.Place("railtrackSignalStopReceiver_bal", new Vector3(0f, 0f, 16f));
+        for (int i = 5; i < 9; i++) host.Place("railtrack4m_bal", new Vector3(0f, 0f, 4f * i));
+        host.Step();
+        host.Interact(signal);
+        Assert.Equal("Default stop: Both", host.LastMessage);
+        BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 8.3f);
+
+        host.Interact(power.m_engineSwitch.gameObject);
+        StepUntil(host, () => power.IsHalting(), 3f);
+        host.Step(2);
+        for (int i = 0; i < 3; i++) host.Interact(signal);
+        Assert.Equal("Default stop: None", host.LastMessage);
+        Assert.True(power.IsRunning());
+        StepUntil(host, () => !power.IsRunning(), 1f);
+        Assert.Equal(16f, power.transform.position.z, 2);
+        StepUntil(host, () => power.IsRunning(), 0.5f);
+    }
+
+    [Fact]
+    public void TrainStartedRightAfterAStopShowsMovingAgainNotHalting()
+    {
+        GameHost host = World.Load();
+        Straight(host, 4);
+        GameObject stop = host.Place("railtrackControl_bal", new Vector3(0f, 0f, 16f));
+        for (int i = 5; i < 9; i++) host.Place("railtrack4m_bal", new Vector3(0f, 0f, 4f * i));
+        host.Step();
+        host.Hold(KeyCode.LeftAlt);
+        host.Interact(stop);
+        host.Release(KeyCode.LeftAlt);
+        BCSCartRoot power = Wagon(host, "RailPowerWagon_bal", 8.3f);
+
+        host.Interact(power.m_engineSwitch.gameObject);
+        StepUntil(host, () => !power.IsRunning(), 3f);
+        Assert.True(power.m_isHaltingObject.activeSelf);
+        host.Interact(power.m_engineSwitch.gameObject);
+        host.StepSeconds(1.5f);
+        Assert.True(power.IsRunning());
+        Assert.True(power.m_isMovingObject.activeSelf);
+        Assert.False(power.m_isHaltingObject.activeSelf);
     }
 
     [Fact]

@@ -254,8 +254,8 @@ namespace DalmeRia
         }
 
         /// <summary>
-        /// Moving carts update wheels and couplers every frame. Idle carts only check their state
-        /// and refresh couplers on a timer.
+        /// Moving carts check their state and update wheels and couplers every frame. Idle carts
+        /// only check their state and refresh couplers on a timer.
         /// </summary>
         private void Update()
         {
@@ -264,6 +264,7 @@ namespace DalmeRia
 
             if (movingNow)
             {
+                UpdateVisualState();
                 UpdateWheelAnimationDirection();
                 UpdateWheelAnimationSpeed();
                 UpdateAnimationState();
@@ -2271,7 +2272,7 @@ namespace DalmeRia
             CalculateWheelAnimationState(out newForward, out newBackward, out newAnimSpeed);
 
             // Speed changes of 0.01 or less are ignored, so a small drift in the smoothed speed
-            // does not reapply the state every frame.
+            // does not replace the stored state; the wheels still turn with this frame's motion.
             bool animationChanged =
                 newForward != _lastWheelForward ||
                 newBackward != _lastWheelBackward ||
@@ -2279,6 +2280,7 @@ namespace DalmeRia
 
             if (!animationChanged)
             {
+                ApplyWheelAnimationState(_lastWheelForward, _lastWheelBackward, _lastAppliedWheelAnimSpeed);
                 return;
             }
 
