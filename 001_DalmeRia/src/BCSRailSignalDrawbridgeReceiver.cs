@@ -159,7 +159,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -510,10 +510,7 @@ namespace DalmeRia
 
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            ApplyUpholdDurationToActiveEmitters();
             UpdateVisuals();
         }
 
@@ -579,6 +576,12 @@ namespace DalmeRia
         /// </summary>
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float dur = GetEventDuration();
             if (dur <= 0f || _activeEmitterIds.Count == 0)
             {

@@ -170,7 +170,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -300,6 +300,9 @@ namespace DalmeRia
 
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending) return;
+
             float uphold = GetUpholdEventDuration();
             // Zero uphold or no emitters clears all expiries, leaving emitters to be removed only
             // by explicit stop messages.
@@ -605,8 +608,8 @@ namespace DalmeRia
             ZDO zdo = GetZdo();
             if (zdo != null) zdo.Set(ZdoUpholdEventDuration, BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration));
             // Re-stamps expiries so a changed uphold takes effect on emitters already active;
-            // setting it to zero clears their expiries. During the delay it applies when the event fires.
-            if (!_delayEventPending) ApplyUpholdDurationToActiveEmitters();
+            // setting it to zero clears their expiries.
+            ApplyUpholdDurationToActiveEmitters();
         }
 
         private void HandleDurationInput()

@@ -185,7 +185,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -662,12 +662,9 @@ namespace DalmeRia
 
             float duration = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             // Changing the uphold restarts the expiry of every emitter that is active now,
-            // counting from this moment; during the delay it starts when the event fires.
+            // counting from this moment.
             _nview.GetZDO().Set("hl_signal_event_duration", duration);
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            ApplyUpholdDurationToActiveEmitters();
             ApplyVisualState(GetCurrentStopMode());
         }
 
@@ -733,6 +730,12 @@ namespace DalmeRia
 
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float duration = GetEventDuration();
 
             // A zero uphold means emitters are held only by start and stop signals, so any

@@ -266,7 +266,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -670,12 +670,8 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
             // A changed uphold restarts every active emitter's expiry from now. An uphold of 0
-            // removes all expiries, so the event then ends only on stops. During the delay the
-            // expiry is set when the event begins.
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            // removes all expiries, so the event then ends only on stops.
+            ApplyUpholdDurationToActiveEmitters();
             UpdateVisuals();
         }
 
@@ -749,6 +745,12 @@ namespace DalmeRia
 
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float duration = GetEventDuration();
 
             if (duration <= 0f || _activeEmitterIds.Count == 0)

@@ -141,7 +141,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -401,10 +401,7 @@ namespace DalmeRia
 
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            ApplyUpholdDurationToActiveEmitters();
             UpdateSignalConfiguredVisual();
         }
 
@@ -493,6 +490,12 @@ namespace DalmeRia
 
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float uphold = GetEventDuration();
             if (uphold <= 0.0f || _activeEmitterIds.Count == 0)
             {

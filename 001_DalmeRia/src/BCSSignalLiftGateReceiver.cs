@@ -144,7 +144,7 @@ namespace DalmeRia
 
             if (shouldDelay)
                 BeginEventWithOptionalDelay();
-            else if (!_delayEventPending)
+            else
                 ApplyUpholdDurationToActiveEmitters();
 
             UpdateSignalConfiguredVisual();
@@ -371,9 +371,8 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set(ZdoSignalEventDuration, clamped);
             // Changing uphold while an event runs restarts the countdown from now for every active
-            // emitter; during the delay the countdown starts when the event fires.
-            if (!_delayEventPending)
-                ApplyUpholdDurationToActiveEmitters();
+            // emitter.
+            ApplyUpholdDurationToActiveEmitters();
             UpdateSignalConfiguredVisual();
         }
 
@@ -452,6 +451,10 @@ namespace DalmeRia
         }
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+                return;
+
             float upholdDuration = GetEventDuration();
             
             // If duration <= 0, don't track expiration times at all

@@ -148,7 +148,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay(signalName);
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -305,6 +305,12 @@ namespace DalmeRia
         /// </summary>
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float duration = GetEventDuration();
             if (duration <= 0f || _activeEmitterIds.Count == 0)
             {
@@ -576,12 +582,8 @@ namespace DalmeRia
             }
 
             zdo.Set("hl_signal_event_duration", clamped);
-            // A new duration restarts the expiry timers of the currently active emitters from now;
-            // while the delay is pending they start when the event fires.
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            // A new duration restarts the expiry timers of the currently active emitters from now.
+            ApplyUpholdDurationToActiveEmitters();
         }
 
         private void RPC_SetDefaultState(long sender, bool state)

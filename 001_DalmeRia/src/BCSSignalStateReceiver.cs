@@ -260,7 +260,7 @@ namespace DalmeRia
             {
                 BeginEventWithOptionalDelay();
             }
-            else if (!_delayEventPending)
+            else
             {
                 ApplyUpholdDurationToActiveEmitters();
             }
@@ -667,12 +667,8 @@ namespace DalmeRia
             float clamped = BCSConfig.ClampSignalDuration(value, m_minDuration, m_maxDuration);
             _nview.GetZDO().Set("hl_signal_event_duration", clamped);
             // Changing the uphold restarts every active emitter's window from now with the new
-            // length. Setting it to 0 clears all timers. During the delay the windows start when
-            // the event fires.
-            if (!_delayEventPending)
-            {
-                ApplyUpholdDurationToActiveEmitters();
-            }
+            // length. Setting it to 0 clears all timers.
+            ApplyUpholdDurationToActiveEmitters();
             UpdateSignalConfiguredVisual();
         }
 
@@ -751,6 +747,12 @@ namespace DalmeRia
         /// </summary>
         private void ApplyUpholdDurationToActiveEmitters()
         {
+            // During a pending delay the expiries wait until the event fires.
+            if (_delayEventPending)
+            {
+                return;
+            }
+
             float duration = GetEventDuration();
             // Also empties the timers when no emitter is active, so no stale expiry can outlive
             // the set.
