@@ -1,5 +1,5 @@
 // Stand-in for the engine's (UnityEngine) AssetBundle. LoadFromStream reads the placeholder bundle,
-// a plain text file (001_DalmeRia/Assets/brivovelcargosystem), and builds inert template prefabs:
+// a plain text file (DalmeRia/Assets/brivovelcargosystem), and builds inert template prefabs:
 // not in the scene, never awake. The format, one statement a line, nested by two-space indentation:
 //   prefab <path>                   a prefab; its root is named after the file base name
 //   child <name>                    a child object, its statements one level deeper
