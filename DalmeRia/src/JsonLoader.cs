@@ -1,6 +1,5 @@
 using BepInEx;
 using LitJson;
-using LitJson2;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-using LitJson;
-namespace LitJson2
+namespace LitJson
 {
     /// <summary>
     /// Takes no arguments; each call returns an IJsonWrapper.

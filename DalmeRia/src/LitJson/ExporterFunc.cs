@@ -1,5 +1,4 @@
-using LitJson;
-namespace LitJson2
+namespace LitJson
 {
     /// <summary>
     /// The generic form takes a typed object; the plain form takes object.

@@ -1,6 +1,6 @@
 using System.Reflection;
 
-namespace LitJson2
+namespace LitJson
 {
     /// <summary>
     /// IsField distinguishes fields from properties, since both are held as MemberInfo.

@@ -1,4 +1,4 @@
-namespace LitJson2
+namespace LitJson
 {
     /// <summary>
     /// Values are fixed explicitly, so reordering the members keeps their numbers.

@@ -1,4 +1,4 @@
-namespace LitJson2
+namespace LitJson
 {
     /// <summary>
     /// The generic form maps one input type to one output type.
