@@ -120,10 +120,8 @@ namespace SteamBoatMod
                     return;
                 }
                 
-                int current = GetThrottle();
                 // This may step outside -2..4. SetThrottle clamps it, so W at gear 4 stays at 4.
-                int newThrottle = current + 1;
-                SetThrottle(newThrottle);
+                SetThrottle(GetThrottle() + 1);
                 MessagePilot($"Dampmotor: {GetThrottleText()} (Kul: {Mathf.CeilToInt(currentFuel)}/{m_maxFuel})");
             }
             // S = Slow Down
@@ -136,9 +134,7 @@ namespace SteamBoatMod
                     return;
                 }
                 
-                int current = GetThrottle();
-                int newThrottle = current - 1;
-                SetThrottle(newThrottle);
+                SetThrottle(GetThrottle() - 1);
                 MessagePilot($"Dampmotor: {GetThrottleText()} (Kul: {Mathf.CeilToInt(currentFuel)}/{m_maxFuel})");
             }
             // Space = Stop
