@@ -996,21 +996,21 @@ namespace DalmeRia
             if (rail == null)
                 return;
 
-            BCSRailSignalSpeedReciver reciver = rail.GetComponent<BCSRailSignalSpeedReciver>();
-            if (reciver == null || !reciver.enabled)
+            BCSRailSignalSpeedReciver receiver = rail.GetComponent<BCSRailSignalSpeedReciver>();
+            if (receiver == null || !receiver.enabled)
                 return;
 
-            float impulse = BCSCommonUtility.SanitizeFloat(reciver.GetImpulse(), 0f);
+            float impulse = BCSCommonUtility.SanitizeFloat(receiver.GetImpulse(), 0f);
             if (Mathf.Abs(impulse) <= 0.001f)
                 return;
 
             float sustainSeconds = Mathf.Max(
                 0f,
-                BCSCommonUtility.SanitizeFloat(reciver.GetSustainSeconds(), 0f));
+                BCSCommonUtility.SanitizeFloat(receiver.GetSustainSeconds(), 0f));
 
             float retriggerCooldown = Mathf.Max(
                 0.05f,
-                BCSCommonUtility.SanitizeFloat(reciver.GetRetriggerCooldown(), 0.65f));
+                BCSCommonUtility.SanitizeFloat(receiver.GetRetriggerCooldown(), 0.65f));
 
             _lastSpeedRailImpulseRailId = railId;
             _nextSpeedRailImpulseTime = Time.time + retriggerCooldown;
@@ -2067,8 +2067,8 @@ namespace DalmeRia
             if (hit == null || hit.isTrigger)
                 return false;
 
-            BCSCartRoot ownCart = hit.GetComponentInParent<BCSCartRoot>();
-            if (ownCart != null)
+            BCSCartRoot cart = hit.GetComponentInParent<BCSCartRoot>();
+            if (cart != null)
                 return false;
 
             BCSRailPiece rail = hit.GetComponentInParent<BCSRailPiece>();
@@ -2639,14 +2639,14 @@ namespace DalmeRia
             if (cart == null)
                 return front ? 0.5f : -0.5f;
 
-            Transform refT = front ? cart.m_frontPosePoint : cart.m_backPosePoint;
-            if (refT == null)
+            Transform posePoint = front ? cart.m_frontPosePoint : cart.m_backPosePoint;
+            if (posePoint == null)
             {
                 float half = Mathf.Max(0.05f, BCSCommonUtility.SanitizeFloat(cart.m_cartLength, 1f) * 0.5f);
                 return front ? half : -half;
             }
 
-            Vector3 localPoint = cart.transform.InverseTransformPoint(refT.position);
+            Vector3 localPoint = cart.transform.InverseTransformPoint(posePoint.position);
             return BCSCommonUtility.SanitizeFloat(localPoint.z, front ? 0.5f : -0.5f);
         }
 
