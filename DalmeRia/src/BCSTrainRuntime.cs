@@ -236,7 +236,7 @@ namespace DalmeRia
 
             UpdateDrawbridgeStopResume();
             UpdateSignalStopResume();
-            TryRestoreOrResumeSignalStopFromCurrentRail();
+            TryRestoreSignalStopFromCurrentRail();
 
             // Reset speed state and any stop bookkeeping on the rising edge of running, so a
             // restarted train does not carry braking or a stale pending stop.
@@ -293,7 +293,7 @@ namespace DalmeRia
         /// lost. It restores the stop if the signal is still active; the signal stop resume then
         /// starts the train once the signal clears.
         /// </summary>
-        private void TryRestoreOrResumeSignalStopFromCurrentRail()
+        private void TryRestoreSignalStopFromCurrentRail()
         {
             if (m_engineRoot == null)
                 return;
