@@ -899,8 +899,8 @@ namespace DalmeRia
             // in one tick still give a single true.
             for (int i = 0; i < _cartsInside.Count; i++)
             {
-                BCSCartRoot ec = _cartsInside[i];
-                if (ec != null && !_previousCartsInside.Contains(ec))
+                BCSCartRoot cart = _cartsInside[i];
+                if (cart != null && !_previousCartsInside.Contains(cart))
                 {
                     _enteredThisTick = true;
                 }
@@ -910,11 +910,11 @@ namespace DalmeRia
             // from a fresh baseline.
             for (int i = 0; i < _previousCartsInside.Count; i++)
             {
-                BCSCartRoot ec = _previousCartsInside[i];
-                if (ec != null && !_cartsInside.Contains(ec))
+                BCSCartRoot cart = _previousCartsInside[i];
+                if (cart != null && !_cartsInside.Contains(cart))
                 {
                     _exitedThisTick = true;
-                    _lastCartPositions.Remove(ec);
+                    _lastCartPositions.Remove(cart);
                 }
             }
 
