@@ -1201,8 +1201,7 @@ namespace DalmeRia
 
         private BCSSignalEmitterMode GetNextMode()
         {
-            int value = ((int)GetMode() + 1) % 5;
-            return (BCSSignalEmitterMode)value;
+            return (BCSSignalEmitterMode)(((int)GetMode() + 1) % 5);
         }
 
         private void HandleRangeInput()
