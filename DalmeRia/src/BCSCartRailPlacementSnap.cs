@@ -84,7 +84,7 @@ namespace DalmeRia
                 rayStart,
                 Vector3.down,
                 rayLength,
-                ~(1 << 2),
+                Physics.DefaultRaycastLayers,
                 QueryTriggerInteraction.Collide);
 
             float bestSqDistance = float.MaxValue;
