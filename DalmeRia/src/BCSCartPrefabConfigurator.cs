@@ -431,7 +431,7 @@ namespace DalmeRia
 			for (int i = components.Length - 1; i >= 0; i--)
 			{
 				T component = components[i];
-				if ((Object)component == null)
+				if (component == null)
 				{
 					continue;
 				}
