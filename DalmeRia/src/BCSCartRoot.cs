@@ -1346,18 +1346,18 @@ namespace DalmeRia
         private string BuildCouplerHoverText(BCSCartCouplerSide side)
         {
             bool occupied = !IsSideFree(this, side);
-            string sideName = side == BCSCartCouplerSide.Front ? "Front coupler" : "Back coupler";
+            string text = side == BCSCartCouplerSide.Front ? "Front coupler" : "Back coupler";
 
             if (occupied)
             {
-                sideName += "\n[<color=yellow><b>$KEY_Use</b></color>] Unlink cart";
+                text += "\n[<color=yellow><b>$KEY_Use</b></color>] Unlink cart";
             }
             else
             {
-                sideName += "\n[<color=yellow><b>$KEY_Use</b></color>] Link cart";
+                text += "\n[<color=yellow><b>$KEY_Use</b></color>] Link cart";
             }
 
-            return Localization.instance != null ? Localization.instance.Localize(sideName) : sideName;
+            return Localization.instance != null ? Localization.instance.Localize(text) : text;
         }
 
         /// <summary>
