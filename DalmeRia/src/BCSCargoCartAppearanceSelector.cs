@@ -54,12 +54,12 @@ namespace DalmeRia
 
         private void Update()
         {
-            int v = GetVariantIndex();
+            int variant = GetVariantIndex();
             // Polling the ZDO picks up variants set by other clients, whose RPC only the owner
             // handles.
-            if (v != _lastAppliedVariant)
+            if (variant != _lastAppliedVariant)
             {
-                ApplyVariant(v);
+                ApplyVariant(variant);
             }
         }
 
