@@ -346,7 +346,7 @@ namespace DalmeRia
 
                 // Nonalloc overlap: receives results into the static buffer, clear them immediately after.
                 int count = Physics.OverlapBoxNonAlloc(center, halfExtents, RailAttachBuffer,
-                    _railAttachBox.transform.rotation, ~(1 << 2), QueryTriggerInteraction.Collide);
+                    _railAttachBox.transform.rotation, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide);
 
                 for (int i = 0; i < count; i++)
                 {
