@@ -304,15 +304,15 @@ namespace DalmeRia
             _lastHoverTime = Time.time;
             string signal = string.IsNullOrEmpty(GetSignalName()) ? "NULL" : GetSignalName();
             // The configured default and its opposite, whatever state an event or a toggle holds now.
-            bool lowered = GetDefaultState() == BCSDrawbridgeSignalState.Lowered;
-            string loweredText = lowered ? "Lowered / passable" : "Raised / blocked";
-            string raisedText = lowered ? "Raised / blocked" : "Lowered / passable";
+            bool defaultLowered = GetDefaultState() == BCSDrawbridgeSignalState.Lowered;
+            string defaultText = defaultLowered ? "Lowered / passable" : "Raised / blocked";
+            string eventText = defaultLowered ? "Raised / blocked" : "Lowered / passable";
             StringBuilder sb = new StringBuilder(256);
             sb.Append(m_name);
             sb.Append("\n[<color=yellow><b>$KEY_Use</b></color>] Toggle bridge");
-            sb.Append("\nDefault: ").Append(loweredText);
+            sb.Append("\nDefault: ").Append(defaultText);
             sb.Append("\n[<color=orange><b>Shift+$KEY_Use</b></color>] Signal: ").Append(signal);
-            sb.Append("\nEvent: ").Append(raisedText).Append(" (opposite)");
+            sb.Append("\nEvent: ").Append(eventText).Append(" (opposite)");
             sb.Append("\n[<color=orange><b>Shift + / -</b></color>] Delay: ").Append(GetDelayEventDuration().ToString("0")).Append("s");
             sb.Append("\n[<color=orange><b>Alt + / -</b></color>] Uphold: ").Append(GetEventDuration().ToString("0")).Append("s");
             return Localization.instance != null ? Localization.instance.Localize(sb.ToString()) : sb.ToString();
@@ -720,7 +720,7 @@ namespace DalmeRia
                 return BCSDrawbridgeSignalState.Lowered;
             }
 
-            return DecodeState(_nview.GetZDO().GetInt(ZdoDefaultState, 0));
+            return DecodeState(_nview.GetZDO().GetInt(ZdoDefaultState, (int)BCSDrawbridgeSignalState.Lowered));
         }
 
         public BCSDrawbridgeSignalState GetEventState()
@@ -769,7 +769,7 @@ namespace DalmeRia
         {
             // Any stored value other than 1 reads as Lowered, so a missing or unknown value falls
             // back to Lowered.
-            return raw == 1 ? BCSDrawbridgeSignalState.Raised : BCSDrawbridgeSignalState.Lowered;
+            return raw == (int)BCSDrawbridgeSignalState.Raised ? BCSDrawbridgeSignalState.Raised : BCSDrawbridgeSignalState.Lowered;
         }
 
         private static BCSDrawbridgeSignalState GetOpposite(BCSDrawbridgeSignalState state)
