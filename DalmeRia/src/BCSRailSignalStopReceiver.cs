@@ -420,14 +420,13 @@ namespace DalmeRia
             // The configured indicator and the active indicator never show together; a receiver
             // with no name shows neither.
             bool configured = hasSignal && !signalActive;
-            bool activeSignal = signalActive;
             bool stopBoth = stopActive && mode == BCSRailStopMode.Both;
             bool stopNone = !stopActive;
             bool stopA = stopActive && mode == BCSRailStopMode.SideA;
             bool stopB = stopActive && mode == BCSRailStopMode.SideB;
 
             if (m_signalConfiguredObject != null && m_signalConfiguredObject.activeSelf != configured) m_signalConfiguredObject.SetActive(configured);
-            if (m_signalActiveObject != null && m_signalActiveObject.activeSelf != activeSignal) m_signalActiveObject.SetActive(activeSignal);
+            if (m_signalActiveObject != null && m_signalActiveObject.activeSelf != signalActive) m_signalActiveObject.SetActive(signalActive);
             if (m_stopActiveObject != null && m_stopActiveObject.activeSelf != stopBoth) m_stopActiveObject.SetActive(stopBoth);
             if (m_stopInactiveObject != null && m_stopInactiveObject.activeSelf != stopNone) m_stopInactiveObject.SetActive(stopNone);
             if (m_stopSideAObject != null && m_stopSideAObject.activeSelf != stopA) m_stopSideAObject.SetActive(stopA);
@@ -821,17 +820,17 @@ namespace DalmeRia
 
             // Each keypress moves the value by m_durationStep, and the result is clamped between
             // m_minDuration and m_maxDuration.
-            float direction = increase ? m_durationStep : -m_durationStep;
+            float delta = increase ? m_durationStep : -m_durationStep;
 
             if (IsShiftHeld())
             {
-                SetDelayDuration(GetDelayEventDuration() + direction);
+                SetDelayDuration(GetDelayEventDuration() + delta);
                 return;
             }
 
             if (IsAltHeld())
             {
-                SetDuration(GetEventDuration() + direction);
+                SetDuration(GetEventDuration() + delta);
             }
         }
 
