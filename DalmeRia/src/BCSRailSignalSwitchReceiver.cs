@@ -1,10 +1,6 @@
-using BepInEx;
-using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 
 namespace DalmeRia
@@ -810,7 +806,7 @@ namespace DalmeRia
 
         private void HandleDurationInput()
         {
-            const float focusTimeout = PendingApplyInterval;
+            const float focusTimeout = 0.25f;
             // Keys count only within 0.25 s of the last hover text request, so only the receiver
             // being looked at reacts.
             if (Time.time - _lastHoverTime > focusTimeout)
