@@ -368,9 +368,9 @@ namespace DalmeRia
             {
                 // The message is chosen from the direction computed before the RPC, because the
                 // RPC may reach the owner after this line runs.
-                BCSRailSwitchDirection oldDirection = GetSwitchDirection() == BCSRailSwitchDirection.Left ? BCSRailSwitchDirection.Right : BCSRailSwitchDirection.Left;
+                BCSRailSwitchDirection newDirection = GetSwitchDirection() == BCSRailSwitchDirection.Left ? BCSRailSwitchDirection.Right : BCSRailSwitchDirection.Left;
                 _nview.InvokeRPC(RpcToggleSwitch);
-                player.Message(MessageHud.MessageType.Center, oldDirection == BCSRailSwitchDirection.Left ? "Switch: Straight" : "Switch: Branch");
+                player.Message(MessageHud.MessageType.Center, newDirection == BCSRailSwitchDirection.Left ? "Switch: Straight" : "Switch: Branch");
                 return true;
             }
 
@@ -1278,12 +1278,12 @@ namespace DalmeRia
 
 			for (int i = 0; i < count; i++)
 			{
-				Collider column = CartBlockBuffer[i];
+				Collider hit = CartBlockBuffer[i];
 
-				if (column == null || column.isTrigger)
+				if (hit == null || hit.isTrigger)
 					continue;
 
-				BCSCartRoot otherCart = column.GetComponentInParent<BCSCartRoot>();
+				BCSCartRoot otherCart = hit.GetComponentInParent<BCSCartRoot>();
 				if (otherCart == null)
 					continue;
 
@@ -2167,10 +2167,10 @@ namespace DalmeRia
             // The arc mode is decided from control and middle, the arc's own ends, not from the
             // rail's outer points.
             BCSJumpRailArcMode mode = ResolveJumpArcMode(control, middle);
-            float flightLength = Vector3.Distance(launch, control);
+            float firstLength = Vector3.Distance(launch, control);
             float arcLength = EstimateBallisticJumpLength(control, middle, launchDir, landingDir, mode, 48);
             float landingLength = Vector3.Distance(middle, landing);
-            return flightLength + arcLength + landingLength;
+            return firstLength + arcLength + landingLength;
         }
 
         /// <summary>
