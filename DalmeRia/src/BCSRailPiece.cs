@@ -40,7 +40,7 @@ namespace DalmeRia
 
         [Range(0f, 1f)]
         public float m_spawnDistanceNormalized = 0.5f;
-        public LayerMask m_spawnBlockMask = ~4;
+        public LayerMask m_spawnBlockMask = Physics.DefaultRaycastLayers;
         public Vector3 m_spawnOverlapHalfExtents = new Vector3(0.75f, 0.75f, 0.75f);
         public float m_nodeSearchRadius = 0.5f;
         private const int CartBlockBufferSize = 16;
@@ -203,8 +203,7 @@ namespace DalmeRia
             if (drawbridge != null && drawbridge.IsDrawbridgeRail())
                 return true;
 
-            BCSRailSignalStopReceiver signalReceiver = GetSignalStopReceiverOverride();
-            if (signalReceiver != null)
+            if (GetSignalStopReceiverOverride() != null)
                 return true;
 
             if (GetComponent<BCSRailSignalSwitchReceiver>() != null)
@@ -462,9 +461,7 @@ namespace DalmeRia
                 return true;
             }
 
-            bool shift = IsShiftHeld();
-
-            if (shift)
+            if (IsShiftHeld())
             {
                 bool success = cart.RequestFlipDisconnected(player);
                 if (success)
@@ -639,8 +636,7 @@ namespace DalmeRia
         public float GetSpeedMultiplier()
         {
             if (!IsSpeedRail()) return 1.0f;
-            float configuredMultiplier = BCSConfig.IsInitialized ? BCSConfig.SpeedRailMultiplier : Mathf.Max(0.01f, BCSCommonUtility.SanitizeFloat(m_speedMultiplier, 1.75f));
-            return configuredMultiplier;
+            return BCSConfig.IsInitialized ? BCSConfig.SpeedRailMultiplier : Mathf.Max(0.01f, BCSCommonUtility.SanitizeFloat(m_speedMultiplier, 1.75f));
         }
 
         public bool IsCrossroadRail()
@@ -1272,7 +1268,7 @@ namespace DalmeRia
             }
 
 			Vector3 halfExtents = new Vector3(Mathf.Abs(m_spawnOverlapHalfExtents.x), Mathf.Abs(m_spawnOverlapHalfExtents.y), Mathf.Abs(m_spawnOverlapHalfExtents.z));
-			int count = Physics.OverlapBoxNonAlloc(pos, halfExtents, CartBlockBuffer, rot, (int)m_spawnBlockMask);
+			int count = Physics.OverlapBoxNonAlloc(pos, halfExtents, CartBlockBuffer, rot, m_spawnBlockMask);
 
 			float ignoreDistance = 1.25f;
 
