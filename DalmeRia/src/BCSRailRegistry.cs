@@ -81,7 +81,7 @@ namespace DalmeRia
         /// Returns the dictionary's live values, not a copy. Registering or unregistering while the
         /// caller is still enumerating them will throw.
         /// </summary>
-        public static System.Collections.Generic.ICollection<BCSRailPiece> GetAll()
+        public static ICollection<BCSRailPiece> GetAll()
         {
             CleanupInvalidReferencesIfNeeded();
             return RailsById.Values;

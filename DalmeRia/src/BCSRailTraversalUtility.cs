@@ -247,11 +247,6 @@ namespace DalmeRia
                 return false;
             }
 
-            const BCSRailNodeSide candidateA = BCSRailNodeSide.A;
-            const BCSRailNodeSide candidateB = BCSRailNodeSide.B;
-            const BCSRailNodeSide candidateC = BCSRailNodeSide.C;
-            const BCSRailNodeSide candidateD = BCSRailNodeSide.D;
-
             // The entry side is the node of toRail nearest the exit node, within the source rail's
             // search radius with a floor of 0.01.
             float maxDistance = Mathf.Max(0.01f, fromRail.m_nodeSearchRadius);
@@ -259,18 +254,18 @@ namespace DalmeRia
             float bestDist = float.MaxValue;
             bool found = false;
 
-            TrySelectEntrySide(fromNode, toRail, candidateA, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
-            TrySelectEntrySide(fromNode, toRail, candidateB, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
+            TrySelectEntrySide(fromNode, toRail, BCSRailNodeSide.A, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
+            TrySelectEntrySide(fromNode, toRail, BCSRailNodeSide.B, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
 
             // Only switches and crossroads have C nodes, and only crossroads have D nodes.
             if (toRail.IsSwitchRail() || toRail.IsCrossroadRail())
             {
-                TrySelectEntrySide(fromNode, toRail, candidateC, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
+                TrySelectEntrySide(fromNode, toRail, BCSRailNodeSide.C, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
             }
 
             if (toRail.IsCrossroadRail())
             {
-                TrySelectEntrySide(fromNode, toRail, candidateD, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
+                TrySelectEntrySide(fromNode, toRail, BCSRailNodeSide.D, maxDistanceSqr, ref bestDist, ref found, ref entrySide);
             }
 
             return found;
