@@ -40,7 +40,7 @@ namespace DalmeRia
 
         [Range(0f, 1f)]
         public float m_spawnDistanceNormalized = 0.5f;
-        public LayerMask m_spawnBlockMask = ~4;
+        public LayerMask m_spawnBlockMask = Physics.DefaultRaycastLayers;
         public Vector3 m_spawnOverlapHalfExtents = new Vector3(0.75f, 0.75f, 0.75f);
         public float m_nodeSearchRadius = 0.5f;
         private const int CartBlockBufferSize = 16;
@@ -203,8 +203,7 @@ namespace DalmeRia
             if (drawbridge != null && drawbridge.IsDrawbridgeRail())
                 return true;
 
-            BCSRailSignalStopReceiver signalReceiver = GetSignalStopReceiverOverride();
-            if (signalReceiver != null)
+            if (GetSignalStopReceiverOverride() != null)
                 return true;
 
             if (GetComponent<BCSRailSignalSwitchReceiver>() != null)
@@ -368,9 +367,9 @@ namespace DalmeRia
             {
                 // The message is chosen from the direction computed before the RPC, because the
                 // RPC may reach the owner after this line runs.
-                BCSRailSwitchDirection oldDirection = GetSwitchDirection() == BCSRailSwitchDirection.Left ? BCSRailSwitchDirection.Right : BCSRailSwitchDirection.Left;
+                BCSRailSwitchDirection newDirection = GetSwitchDirection() == BCSRailSwitchDirection.Left ? BCSRailSwitchDirection.Right : BCSRailSwitchDirection.Left;
                 _nview.InvokeRPC(RpcToggleSwitch);
-                player.Message(MessageHud.MessageType.Center, oldDirection == BCSRailSwitchDirection.Left ? "Switch: Straight" : "Switch: Branch");
+                player.Message(MessageHud.MessageType.Center, newDirection == BCSRailSwitchDirection.Left ? "Switch: Straight" : "Switch: Branch");
                 return true;
             }
 
@@ -462,9 +461,7 @@ namespace DalmeRia
                 return true;
             }
 
-            bool shift = IsShiftHeld();
-
-            if (shift)
+            if (IsShiftHeld())
             {
                 bool success = cart.RequestFlipDisconnected(player);
                 if (success)
@@ -639,8 +636,7 @@ namespace DalmeRia
         public float GetSpeedMultiplier()
         {
             if (!IsSpeedRail()) return 1.0f;
-            float configuredMultiplier = BCSConfig.IsInitialized ? BCSConfig.SpeedRailMultiplier : Mathf.Max(0.01f, BCSCommonUtility.SanitizeFloat(m_speedMultiplier, 1.75f));
-            return configuredMultiplier;
+            return BCSConfig.IsInitialized ? BCSConfig.SpeedRailMultiplier : Mathf.Max(0.01f, BCSCommonUtility.SanitizeFloat(m_speedMultiplier, 1.75f));
         }
 
         public bool IsCrossroadRail()
@@ -1272,18 +1268,18 @@ namespace DalmeRia
             }
 
 			Vector3 halfExtents = new Vector3(Mathf.Abs(m_spawnOverlapHalfExtents.x), Mathf.Abs(m_spawnOverlapHalfExtents.y), Mathf.Abs(m_spawnOverlapHalfExtents.z));
-			int count = Physics.OverlapBoxNonAlloc(pos, halfExtents, CartBlockBuffer, rot, (int)m_spawnBlockMask);
+			int count = Physics.OverlapBoxNonAlloc(pos, halfExtents, CartBlockBuffer, rot, m_spawnBlockMask);
 
 			float ignoreDistance = 1.25f;
 
 			for (int i = 0; i < count; i++)
 			{
-				Collider column = CartBlockBuffer[i];
+				Collider hit = CartBlockBuffer[i];
 
-				if (column == null || column.isTrigger)
+				if (hit == null || hit.isTrigger)
 					continue;
 
-				BCSCartRoot otherCart = column.GetComponentInParent<BCSCartRoot>();
+				BCSCartRoot otherCart = hit.GetComponentInParent<BCSCartRoot>();
 				if (otherCart == null)
 					continue;
 
@@ -2167,10 +2163,10 @@ namespace DalmeRia
             // The arc mode is decided from control and middle, the arc's own ends, not from the
             // rail's outer points.
             BCSJumpRailArcMode mode = ResolveJumpArcMode(control, middle);
-            float flightLength = Vector3.Distance(launch, control);
+            float firstLength = Vector3.Distance(launch, control);
             float arcLength = EstimateBallisticJumpLength(control, middle, launchDir, landingDir, mode, 48);
             float landingLength = Vector3.Distance(middle, landing);
-            return flightLength + arcLength + landingLength;
+            return firstLength + arcLength + landingLength;
         }
 
         /// <summary>
