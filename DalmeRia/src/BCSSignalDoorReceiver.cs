@@ -112,8 +112,8 @@ namespace DalmeRia
             if (_nview != null && _nview.IsValid())
             {
                 _nview.InvokeRPC(RpcSignalStart,
-                    (object)(signalName ?? string.Empty),
-                    (object)(emitterId ?? string.Empty));
+                    signalName ?? string.Empty,
+                    emitterId ?? string.Empty);
             }
         }
 
@@ -122,8 +122,8 @@ namespace DalmeRia
             if (_nview != null && _nview.IsValid())
             {
                 _nview.InvokeRPC(RpcSignalStop,
-                    (object)(signalName ?? string.Empty),
-                    (object)(emitterId ?? string.Empty));
+                    signalName ?? string.Empty,
+                    emitterId ?? string.Empty);
             }
         }
 
