@@ -136,13 +136,13 @@ namespace DalmeRia
 
             // Only the first emitter starts the event (and its delay); later emitters for the same
             // signal join the active set without restarting it.
-            bool shouldDelay = _activeEmitterIds.Count == 0;
+            bool wasInactive = _activeEmitterIds.Count == 0;
             _activeEmitterIds.Add(emitterId);
             // A restarted or joining emitter restarts the uphold from now while the event is on;
             // during the delay the uphold is applied when the event fires.
             _emitterExpireTimes.Remove(emitterId);
 
-            if (shouldDelay)
+            if (wasInactive)
                 BeginEventWithOptionalDelay();
             else
                 ApplyUpholdDurationToActiveEmitters();
