@@ -185,14 +185,12 @@ namespace DalmeRia
             {
                 // Only the step is added here; any bounds on the duration are left to
                 // SetEventDuration.
-                float next = _receiver.GetEventDuration() + m_durationStep;
-                _receiver.SetEventDuration(next);
+                _receiver.SetEventDuration(_receiver.GetEventDuration() + m_durationStep);
             }
 
             if (Input.GetKeyDown(KeyCode.Minus) || Input.GetKeyDown(KeyCode.KeypadMinus))
             {
-                float next = _receiver.GetEventDuration() - m_durationStep;
-                _receiver.SetEventDuration(next);
+                _receiver.SetEventDuration(_receiver.GetEventDuration() - m_durationStep);
             }
         }
 
