@@ -51,7 +51,7 @@ namespace DalmeRia
                 container.m_inventory = new Inventory(container.m_name, container.m_bkg, container.m_width, container.m_height);
                 // Hooking m_onChanged before Load means changes made while loading are reported
                 // too.
-                container.m_inventory.m_onChanged += new System.Action(container.OnContainerChanged);
+                container.m_inventory.m_onChanged += container.OnContainerChanged;
             }
 
             container.Load();

@@ -55,9 +55,9 @@ namespace DalmeRia
             _nview = GetComponent<ZNetView>();
             if (_nview != null)
             {
-                _nview.Register(RpcToggleUnloadEnabled, new System.Action<long>(RPC_ToggleUnloadEnabled));
-                _nview.Register(RpcToggleUnloadFilter, new System.Action<long>(RPC_ToggleUnloadFilter));
-                _nview.Register<string, string>(RpcSetUniqueItemFilter, new System.Action<long, string, string>(RPC_SetUniqueItemFilter));
+                _nview.Register(RpcToggleUnloadEnabled, RPC_ToggleUnloadEnabled);
+                _nview.Register(RpcToggleUnloadFilter, RPC_ToggleUnloadFilter);
+                _nview.Register<string, string>(RpcSetUniqueItemFilter, RPC_SetUniqueItemFilter);
             }
 
             UpdateVisualState();
