@@ -100,8 +100,7 @@ namespace DalmeRia
             ZDO zdo = GetZdo();
             if (zdo == null) return m_defaultUnloadFilter;
 
-            int filter = zdo.GetInt("hl_rail_unload_filter", (int)m_defaultUnloadFilter);
-            return BCSRailItemFilterUtility.Normalize(filter);
+            return BCSRailItemFilterUtility.Normalize(zdo.GetInt("hl_rail_unload_filter", (int)m_defaultUnloadFilter));
         }
 
         public string GetUnloadFilterText()
@@ -209,8 +208,7 @@ namespace DalmeRia
             ZDO zdo = GetZdo();
             if (zdo == null) return;
 
-            BCSRailUnloadFilter current = GetUnloadFilter();
-            BCSRailUnloadFilter next = BCSRailItemFilterUtility.GetNext(current);
+            BCSRailUnloadFilter next = BCSRailItemFilterUtility.GetNext(GetUnloadFilter());
             zdo.Set("hl_rail_unload_filter", (int)next);
 
             // The chosen item is kept only while the UniqueItem filter is active; any other filter
@@ -430,8 +428,7 @@ namespace DalmeRia
                     continue;
                 }
 
-                Inventory inv = job.Container.GetInventory();
-                FillItems(inv, _itemScratch);
+                FillItems(job.Container.GetInventory(), _itemScratch);
 
                 for (int i = 0; i < _itemScratch.Count; i++)
                 {
