@@ -856,10 +856,10 @@ namespace DalmeRia
         {
             switch (raw)
             {
-                case 1:
+                case (int)BCSRailContainerTransferMode.Unload:
                     return BCSRailContainerTransferMode.Unload;
 
-                case 2:
+                case (int)BCSRailContainerTransferMode.Load:
                     return BCSRailContainerTransferMode.Load;
 
                 default:
