@@ -140,18 +140,18 @@ namespace DalmeRia {
         }
 
         public static GameObject fixMaterials (GameObject clone, GameObject source) {
-            MeshRenderer[] initialMaterials = source.GetComponentsInChildren<MeshRenderer>();
+            MeshRenderer[] sourceRenderers = source.GetComponentsInChildren<MeshRenderer>();
             // Renderers are matched by name, so when several share a name only the first clone
             // renderer with that name receives them.
-            foreach (MeshRenderer mesh in initialMaterials) {
-                MeshRenderer[] cloneMaterials = clone.GetComponentsInChildren<MeshRenderer>();
-                foreach (MeshRenderer cloneMesh in cloneMaterials) {
-                    if (mesh.name == cloneMesh.name) {
-                        cloneMesh.materials = mesh.sharedMaterials;
+            foreach (MeshRenderer sourceRenderer in sourceRenderers) {
+                MeshRenderer[] cloneRenderers = clone.GetComponentsInChildren<MeshRenderer>();
+                foreach (MeshRenderer cloneRenderer in cloneRenderers) {
+                    if (sourceRenderer.name == cloneRenderer.name) {
+                        cloneRenderer.materials = sourceRenderer.sharedMaterials;
                         // Setting materials first creates instance copies, and assigning
                         // sharedMaterials right after points the clone back to the source's shared
                         // materials.
-                        cloneMesh.sharedMaterials = mesh.sharedMaterials;
+                        cloneRenderer.sharedMaterials = sourceRenderer.sharedMaterials;
                         break;
                     }
                 }
@@ -318,7 +318,7 @@ namespace DalmeRia {
             }
         }
         [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
-        public static class Object_CopyOtherDB_Path {
+        public static class ObjectDB_CopyOtherDB_Patch {
             public static void Postfix() {
                 // The same registration runs after Awake and after CopyOtherDB, so either database
                 // path receives the add-on content.
@@ -343,7 +343,7 @@ namespace DalmeRia {
         }
 
         [HarmonyPatch(typeof(ObjectDB), "Awake")]
-        public static class ObjectDB_Awake_Path {
+        public static class ObjectDB_Awake_Patch {
             public static void Postfix() {
                 if (!IsObjectDBValid())
                 {
@@ -365,10 +365,10 @@ namespace DalmeRia {
 
                 // Recipes are sorted by item name in ordinal order; null recipes and recipes
                 // without an item go to the end.
-                ObjectDB.instance.m_recipes.Sort(SortByScore);
+                ObjectDB.instance.m_recipes.Sort(SortByItemName);
             }
 
-            private static int SortByScore(Recipe p1, Recipe p2)
+            private static int SortByItemName(Recipe p1, Recipe p2)
             {
                 if ((object)p1 == (object)p2)
                 {
@@ -399,7 +399,7 @@ namespace DalmeRia {
             }
         }
         [HarmonyPatch(typeof(ZNetScene), "Awake")]
-        public static class ZNetScene_Awake_Path {
+        public static class ZNetScene_Awake_Patch {
             /// <summary>
             /// Runs as a prefix so the prefabs are in m_prefabs before the scene indexes them.
             /// </summary>
@@ -419,7 +419,7 @@ namespace DalmeRia {
                 hasSpawned = true;
                 // A dedicated server renders nothing, so the shader and colour fix is skipped
                 // there.
-                if ((bool)ZNet.instance && ZNet.instance.IsDedicated())
+                if (ZNet.instance && ZNet.instance.IsDedicated())
                 {
                     return;
                 }
