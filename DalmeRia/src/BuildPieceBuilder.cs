@@ -74,15 +74,15 @@ public class BuildPieceBuilder
 
         foreach (var name in piecesNames)
         {
-            var control = list.Find(x => x.name == name);
+            var piecePrefab = list.Find(x => x.name == name);
             // A missing piece is logged and skipped, so the other pieces are still configured.
-            if (control == null)
+            if (piecePrefab == null)
             {
                 Debug.LogWarning("Cant find buildpiece with name: " + name);
                 continue;
             }
 
-            EditBuildPiece(control);
+            EditBuildPiece(piecePrefab);
         }
 
         // Either prefab name is accepted. If neither exists, EditIncinerator logs and returns.

@@ -270,12 +270,12 @@ public class ModResourceLoader
     /// </summary>
     private void addBuildpiecesToOtherHammer(string name, PieceTable pieceTable, ZNetScene zNetScene)
     {
-        GameObject hammerIron = zNetScene.m_prefabs.Find(x => x.name == name);
-        if (hammerIron == null)
+        GameObject hammerPrefab = zNetScene.m_prefabs.Find(x => x.name == name);
+        if (hammerPrefab == null)
         {
             return;
         }
-        ItemDrop itemDrop = hammerIron.GetComponent<ItemDrop>();
+        ItemDrop itemDrop = hammerPrefab.GetComponent<ItemDrop>();
         if (itemDrop == null)
         {
             return;
@@ -292,18 +292,18 @@ public class ModResourceLoader
     {
 
         GameObject defaultRavenPrefab = null;
-        Transform transform = gameObject.transform.Find("GuidePoint");
-        if (transform == null)
+        Transform guidePointTransform = gameObject.transform.Find("GuidePoint");
+        if (guidePointTransform == null)
         {
             return;
         }
         GameObject workbenchprefab = gameObjects?.Find(x => x != null && x.name == "piece_workbench");
         if (workbenchprefab != null )
         {
-            Transform transform2 = workbenchprefab.transform.Find("GuidePoint");
-            if (transform2 != null)
+            Transform workbenchGuidePointTransform = workbenchprefab.transform.Find("GuidePoint");
+            if (workbenchGuidePointTransform != null)
             {
-                GuidePoint guidePoint = transform2.GetComponent<GuidePoint>();
+                GuidePoint guidePoint = workbenchGuidePointTransform.GetComponent<GuidePoint>();
                 if (guidePoint != null)
                 {
                     defaultRavenPrefab = guidePoint.m_ravenPrefab;
@@ -316,10 +316,10 @@ public class ModResourceLoader
             Debug.LogWarning("Ravens not found");
             return;
         }
-        GuidePoint guidePoint2 = transform.GetComponent<GuidePoint>();
-        if (guidePoint2 != null)
+        GuidePoint pieceGuidePoint = guidePointTransform.GetComponent<GuidePoint>();
+        if (pieceGuidePoint != null)
         {
-            guidePoint2.m_ravenPrefab = defaultRavenPrefab;
+            pieceGuidePoint.m_ravenPrefab = defaultRavenPrefab;
         }
     }
 

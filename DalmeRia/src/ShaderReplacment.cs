@@ -120,8 +120,8 @@ public class ShaderReplacment
     {
         // The true argument includes inactive children, so materials on disabled parts are
         // remapped too.
-        Renderer[] array = gameObject.GetComponentsInChildren<Renderer>(true);
-        foreach (Renderer renderer in array)
+        Renderer[] renderers = gameObject.GetComponentsInChildren<Renderer>(true);
+        foreach (Renderer renderer in renderers)
         {
             Material[] materials = renderer.sharedMaterials;
             if (materials == null || materials.Length == 0)
@@ -145,15 +145,15 @@ public class ShaderReplacment
         // Scans every loaded bundle, including the game's own, for shaders. A bundle that throws
         // while loading is skipped. The HashSet keeps each shader once across calls.
         var allShaderBundles = Resources.FindObjectsOfTypeAll<AssetBundle>();
-        foreach (AssetBundle allShaderBundle in allShaderBundles)
+        foreach (AssetBundle bundle in allShaderBundles)
         {
             IEnumerable<Shader> assets;
             try
             {
-                assets = !allShaderBundle.isStreamedSceneAssetBundle || !allShaderBundle
-                    ? allShaderBundle.LoadAllAssets<Shader>()
-                    : allShaderBundle.GetAllAssetNames()
-                        .Select(allShaderBundle.LoadAsset<Shader>)
+                assets = !bundle.isStreamedSceneAssetBundle || !bundle
+                    ? bundle.LoadAllAssets<Shader>()
+                    : bundle.GetAllAssetNames()
+                        .Select(bundle.LoadAsset<Shader>)
                         .Where(shader => shader != null);
             }
             catch (Exception)
@@ -209,14 +209,14 @@ public class ShaderReplacment
     {
         string name = shaderName.Replace("Brivovel", "Custom");
         name = checkNaming(name);
-        Shader value = GetShaderByName(name);
+        Shader shader = GetShaderByName(name);
 
-        if (value == null)
+        if (shader == null)
         {
             Debug.LogWarning("Shader not found " + name);
             return;
         }
-        material.shader = value;
+        material.shader = shader;
     }
 
     /// <summary>
