@@ -58,7 +58,7 @@ namespace DalmeRia
             // The folder is searched only at its top level; each file's name without extension
             // becomes the language key.
             string[] files = Directory.GetFiles(_retFilePath, extension);
-            Debug.Log((object)("LorviRia:" + folderName + " Json Files Found: " + files.Length));
+            Debug.Log("LorviRia:" + folderName + " Json Files Found: " + files.Length);
             return files;
         }
         static void CreateFolder(string path)
@@ -79,7 +79,7 @@ namespace DalmeRia
             string[] jsonFilePath = this.jsonFilePath("Translation", "*.json");
             foreach (string path in jsonFilePath)
             {
-                string temp = Path.GetFileNameWithoutExtension(path);
+                string language = Path.GetFileNameWithoutExtension(path);
                 string json = File.ReadAllText(path);
                 JsonData jsonData;
                 try
@@ -89,31 +89,31 @@ namespace DalmeRia
                 catch (JsonException)
                 {
                     // A malformed file is reported and skipped, so the later files still load.
-                    Debug.LogError((object)("LorviRia: Loading FAILED file: " + path));
+                    Debug.LogError("LorviRia: Loading FAILED file: " + path);
                     continue;
                 }
-                Dictionary<string, string> item = new Dictionary<string, string>();
+                Dictionary<string, string> words = new Dictionary<string, string>();
                 foreach (string key in jsonData.Keys)
                 {
                     // Every value is stored as its ToString text, so a nested object or array
                     // lands as one string, not as separate keys.
-                    item[key] = jsonData[key].ToString();
+                    words[key] = jsonData[key].ToString();
                 }
-                // item is always a new dictionary here, so the failure branch never runs.
-                if (item != null)
+                // words is always a new dictionary here, so the failure branch never runs.
+                if (words != null)
                 {
                     // Add throws on a duplicate key, so a second file with the same language name
                     // stops loading of the remaining files.
-                    BrivovelTranslator.translations.Add(temp, item);
-                    Debug.Log((object)("LorviRia: Json Files Language: " + temp));
+                    BrivovelTranslator.translations.Add(language, words);
+                    Debug.Log("LorviRia: Json Files Language: " + language);
                     ++i;
                 }
                 else
                 {
-                    Debug.LogError((object)("LorviRia: Loading FAILED file: " + path));
+                    Debug.LogError("LorviRia: Loading FAILED file: " + path);
                 }
             }
-            Debug.Log((object)("LorviRia: Translation JsonFiles Loaded: " + i));
+            Debug.Log("LorviRia: Translation JsonFiles Loaded: " + i);
         }
     }
 }

@@ -38,12 +38,12 @@ namespace DalmeRia
             }
             if (localizationInstance != null)
             {
-                foreach (KeyValuePair<string, string> keyValuePair in translations)
-                    localizationInstance.AddWord(keyValuePair.Key, keyValuePair.Value);
+                foreach (KeyValuePair<string, string> pair in translations)
+                    localizationInstance.AddWord(pair.Key, pair.Value);
                 return;
             }
-            foreach (KeyValuePair<string, string> keyValuePair2 in translations)
-                Localization.instance.AddWord(keyValuePair2.Key, keyValuePair2.Value);
+            foreach (KeyValuePair<string, string> pair in translations)
+                Localization.instance.AddWord(pair.Key, pair.Value);
         }
 
         [HarmonyPatch(typeof(FejdStartup), "SetupGui")]
