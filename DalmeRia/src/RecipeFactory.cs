@@ -113,13 +113,13 @@ namespace DalmeRia
                     createRailwayWagonPartsRecipe(railwayTable, itemToMake);
                     break;
                 case "WagonBundleCargo_bal":
-                    createRailwyyWagonPCargoRecipe(railwayTable, itemToMake);
+                    createRailwayWagonCargoRecipe(railwayTable, itemToMake);
                     break;
                 case "WagonBundleTable_bal":
-                    createRailwyyWagonTableRecipe(railwayTable, itemToMake);
+                    createRailwayWagonTableRecipe(railwayTable, itemToMake);
                     break;
                 case "WagonBundlePower_bal":
-                    createRailwyyWagonPowerRecipe(railwayTable, itemToMake);
+                    createRailwayWagonPowerRecipe(railwayTable, itemToMake);
                     break;
             }
         }
@@ -204,7 +204,7 @@ namespace DalmeRia
         /// <summary>
         /// This recipe uses Wood, while the artisan recipe for the same bundle uses FineWood.
         /// </summary>
-        private Recipe createRailwyyWagonPCargoRecipe(GameObject railwayTable, GameObject itemToMake)
+        private Recipe createRailwayWagonCargoRecipe(GameObject railwayTable, GameObject itemToMake)
         {
             return CreateRailwayTableRecipe(
                 railwayTable,
@@ -214,7 +214,7 @@ namespace DalmeRia
                 Tuple.Create("Wood", 10, 0));
         }
 
-        private Recipe createRailwyyWagonTableRecipe(GameObject railwayTable, GameObject itemToMake)
+        private Recipe createRailwayWagonTableRecipe(GameObject railwayTable, GameObject itemToMake)
         {
             return CreateRailwayTableRecipe(
                 railwayTable,
@@ -225,7 +225,7 @@ namespace DalmeRia
                 Tuple.Create("Crystal", 4, 0));
         }
 
-        private Recipe createRailwyyWagonPowerRecipe(GameObject railwayTable, GameObject itemToMake)
+        private Recipe createRailwayWagonPowerRecipe(GameObject railwayTable, GameObject itemToMake)
         {
             return CreateRailwayTableRecipe(
                 railwayTable,
