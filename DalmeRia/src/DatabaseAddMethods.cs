@@ -51,7 +51,7 @@ namespace DalmeRia
             {
                 if (status == null)
                 {
-                    Debug.LogError($"{(global::DalmeRia.Launch.projectName)}: Status not found");
+                    Debug.LogError($"{Launch.projectName}: Status not found");
                 }
 
                 return;
@@ -69,7 +69,7 @@ namespace DalmeRia
             {
                 if (recipe == null)
                 {
-                    Debug.LogError($"{(global::DalmeRia.Launch.projectName)}: Recipe not found");
+                    Debug.LogError($"{Launch.projectName}: Recipe not found");
                 }
 
                 return;
@@ -77,7 +77,7 @@ namespace DalmeRia
 
             if (recipe.m_item == null)
             {
-                Debug.LogWarning($"{(global::DalmeRia.Launch.projectName)}: {recipe.name} - Recipe output ItemDrop not found");
+                Debug.LogWarning($"{Launch.projectName}: {recipe.name} - Recipe output ItemDrop not found");
                 return;
             }
 
@@ -94,7 +94,7 @@ namespace DalmeRia
             {
                 if (newPrefab == null)
                 {
-                    Debug.LogError($"{(global::DalmeRia.Launch.projectName)}: Item prefab not found");
+                    Debug.LogError($"{Launch.projectName}: Item prefab not found");
                 }
 
                 return;
@@ -103,7 +103,7 @@ namespace DalmeRia
             ItemDrop itemDrop = newPrefab.GetComponent<ItemDrop>();
             if (itemDrop == null)
             {
-                Debug.LogError($"{(global::DalmeRia.Launch.projectName)}: {newPrefab.name} - ItemDrop not found on prefab");
+                Debug.LogError($"{Launch.projectName}: {newPrefab.name} - ItemDrop not found on prefab");
                 return;
             }
 
@@ -126,7 +126,7 @@ namespace DalmeRia
             }
             else
             {
-                Debug.LogWarning($"{(global::DalmeRia.Launch.projectName)}: ObjectDB.m_itemByHash was not available for {newPrefab.name}");
+                Debug.LogWarning($"{Launch.projectName}: ObjectDB.m_itemByHash was not available for {newPrefab.name}");
             }
         }
     }
