@@ -514,7 +514,7 @@ public class ModResourceLoader
 
     private void loadVegetation(string basePath)
     {
-        string path = basePath + "Vegetation/"; ;
+        string path = basePath + "Vegetation/";
         string[] itemList = [];
         foreach (string bundleName in itemList)
         {
@@ -537,7 +537,7 @@ public class ModResourceLoader
     /// </summary>
     private void loadOther(string basePath)
     {
-        string mainPath = basePath + "Other/"; ;
+        string mainPath = basePath + "Other/";
         string[] itemList = [
             "sfx_stop_cart_bal",
             "vfx_cartconnector_bal",
