@@ -119,11 +119,11 @@ namespace DalmeRia
             _nview = GetComponent<ZNetView>();
             if (_nview != null)
             {
-                _nview.Register(RpcToggleTrain, new Action<long>(RPC_ToggleTrain));
-                _nview.Register(RpcFlipCart, new Action<long>(RPC_FlipDisconnected));
-                _nview.Register(RpcAlignCart, new Action<long>(RPC_AlignToCurrentRail));
-                _nview.Register<int, string, int>(RpcConnectCouplers, new Action<long, int, string, int>(RPC_ConnectCouplers));
-                _nview.Register<int>(RpcDisconnectCoupler, new Action<long, int>(RPC_DisconnectCoupler));
+                _nview.Register(RpcToggleTrain, RPC_ToggleTrain);
+                _nview.Register(RpcFlipCart, RPC_FlipDisconnected);
+                _nview.Register(RpcAlignCart, RPC_AlignToCurrentRail);
+                _nview.Register<int, string, int>(RpcConnectCouplers, RPC_ConnectCouplers);
+                _nview.Register<int>(RpcDisconnectCoupler, RPC_DisconnectCoupler);
             }
 
             ResolveOptionalReferences();
