@@ -932,7 +932,7 @@ namespace DalmeRia
 
         private static BCSRailSwitchDirection DecodeDirection(int raw)
         {
-            // Any stored value other than B decodes to A, so corrupt or unknown values fall back
+            // Any stored value other than Right decodes to Left, so corrupt or unknown values fall back
             // to Straight.
             return raw == (int)BCSRailSwitchDirection.Right
                 ? BCSRailSwitchDirection.Right

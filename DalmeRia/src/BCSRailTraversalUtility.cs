@@ -221,7 +221,7 @@ namespace DalmeRia
                 return BCSRailNodeSide.B;
             }
 
-            // Forward exit from a switch follows its current direction: A leaves through B,
+            // Forward exit from a switch follows its current direction: Left leaves through B,
             // otherwise through C.
             return rail.GetSwitchDirection() == BCSRailSwitchDirection.Left
                 ? BCSRailNodeSide.B
