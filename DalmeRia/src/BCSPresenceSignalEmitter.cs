@@ -539,7 +539,7 @@ namespace DalmeRia
             if (target == BCSPresenceSignalTarget.Tamed)
                 return isTamed;
 
-            // Everyone intentionally accepts Characters only.
+            // Everything intentionally accepts Characters only.
             return isPlayer || isMonster || isTamed;
         }
 
